@@ -155,7 +155,7 @@ namespace CadView
             }
 
             // рёбра восприятия / каркас / габариты
-            if (Style == Style3D.Плоскостная || Style == Style3D.Каркас || Style == Style3D.Габариты)
+            if (Style == Style3D.Поверхность_с_рёбрами || Style == Style3D.Каркас || Style == Style3D.Габариты)
             {
                 int edgeCol = Style == Style3D.Каркас ? unchecked((int)0xFF203040) : unchecked((int)0xFF1A1F28);
                 foreach (var el in Mesh.EdgeLines)

@@ -4,8 +4,6 @@ namespace CadView
 
     public enum Palette { Цветная, Чёрно_белая, Оттенки_серого }
 
-    public enum PrintMode { Вписать_в_лист, Масштаб, На_нескольких_листах, Текущий_вид }
-
     public struct Style { public System.Drawing.Color Color; public double Width; public double LwMm; public double[] Dash; }
 
     public enum Style3D { Поверхность_с_рёбрами, Поверхность, Каркас, Габариты }

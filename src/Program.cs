@@ -34,7 +34,7 @@ namespace CadView
             catch { MessageBox.Show("Откройте в браузере: " + BuyUrl, Product); }
         }
 
-        public static void ShowBuy(IWin32Window owner, string what)
+        public static void ShowBuy(IWin32Window owner, string what = null)
         {
             using (var f = new Form
             {

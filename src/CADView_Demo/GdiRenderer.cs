@@ -14,7 +14,7 @@ namespace CadView
     {
         public readonly Graphics G;
         readonly double S, OX, OY, DX, DY; readonly RectangleF clip; readonly RectangleF safe;
-        public bool ShowLw; public double LwPerMm = 3.7795275590551185; public float MinPen = 1f;
+        public bool ShowLw; public Color Background = Color.White; public double LwPerMm = 3.7795275590551185; public float MinPen = 1f;
         readonly Stack<GraphicsState> clips = new Stack<GraphicsState>();
 
         public GdiRenderer(Graphics g, double s, double ox, double oy, double dx, double dy, RectangleF deviceRect)

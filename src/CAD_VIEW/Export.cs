@@ -30,7 +30,7 @@ namespace CadView
         public bool AllLayouts = false;
         public bool UseLineWeights = true;
         public double Scale1to = 0;                  // 0 – по габаритам, иначе 1:k
-        public GcodeMachine Machine = null;
+        public GcodeMachine Machine;
 
         // G-code
         public double SafeZ = 5, CutZ = -1;

@@ -650,7 +650,7 @@ namespace CadView
             BBox b = region ?? new BBox { MinX = v.ToWorld(new Point(0, v.Height)).X, MinY = v.ToWorld(new Point(0, v.Height)).Y, MaxX = v.ToWorld(new Point(v.Width, 0)).X, MaxY = v.ToWorld(new Point(v.Width, 0)).Y, Valid = true };
             int w = region != null ? 2000 : v.Width;
             int h = (int)Math.Max(16.0, w * b.Height / Math.Max(b.Width, 1e-9));
-            using (var bmp = Exporter.RenderBitmap(v.Doc, v.LayoutIndex, w, Math.Min(h, 8000), new ExportOptions { Bg = v.Opt.Bg, Palette = v.Opt.Mono ? Palette.Ч_Б_чертёж : Palette.Черный }, b))
+            using (var bmp = Exporter.RenderBitmap(v.Doc, v.LayoutIndex, w, Math.Min(h, 8000), new ExportOptions { Bg = v.Opt.Bg, Palette = v.Opt.Mono ? Palette.Чёрно_белая : Palette.Цветная }, b))
                 Clipboard.SetImage(bmp);
             stHint.Text = "Изображение скопировано в буфер обмена (BMP).";
         }

@@ -8,7 +8,7 @@ using System.Windows.Forms;
 
 namespace CadView
 {
-    public enum PrintMode { На_весь_лист, На_всю_страницу, На_части_страницы, На_нескольких_листах, Масштаб }
+    public enum PrintMode { На_весь_лист, На_всю_страницу, На_части_страницы, На_нескольких_листах, Масштаб, Текущий_вид }
 
     public class CadPrinter : PrintDocument
     {

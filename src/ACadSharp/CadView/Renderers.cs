@@ -5,6 +5,21 @@ using System.Linq;
 
 namespace CadView
 {
+    /// <summary>Базовый рисователь: экран, файл или сбор геометрии. Координаты — в пространстве вывода.</summary>
+    public abstract class Renderer
+    {
+        public double PixelSize = 1;     // размер пикселя в координатах вывода (точность дуг и текста)
+        public bool Abort;               // прервать отрисовку
+        public virtual bool Visible(BBox b) { return true; }
+        public abstract void Polyline(IList<Pt> pts, bool closed, Style st);
+        public abstract void Fill(List<List<Pt>> rings, Color c);
+        public abstract void Text(TextRun t);
+        /// <summary>Рисунок: o — начало, u — конец первой стороны, v — конец второй. Без картинки — её рамка.</summary>
+        public virtual void Image(Bitmap bmp, Pt o, Pt u, Pt v) { Polyline(new List<Pt> { o, u, u + (v - o), v }, true, new Style { Color = Color.Gray }); }
+        public virtual void PushClip(List<Pt> poly) { }
+        public virtual void PopClip() { }
+    }
+
     public class BoundsRenderer : Renderer
     {
         public BBox Box = BBox.Empty;

@@ -142,9 +142,9 @@ public class HatchE : Entity {
     foreach (var pl in lines) {
       double a = pl.Angle * Math.PI / 180.0;
       double sp = Math.Abs(-pl.Offset.X * Math.Sin(a) + pl.Offset.Y * Math.Cos(a));
-      if (sp * M.ScaleFactor < c.R.PixelSize * 1.2) { c.R.Fill(polys, Color.FromArgb(70, col)); return; }
+      if (sp * M.ScaleFactor < c.R.PixelSize * 1.2) { c.R.Fill(polys, System.Drawing.Color.FromArgb(70, col)); return; }
       var segs = G.HatchLines(Rings, a, pl.Base, sp, budget);
-      if (segs == null) { c.R.Fill(polys, Color.FromArgb(70, col)); return; }
+      if (segs == null) { c.R.Fill(polys, System.Drawing.Color.FromArgb(70, col)); return; }
       budget -= segs.Count;
       var s2 = st;
       if (pl.Dash.Length > 1) s2.Dash = pl.Dash.Select(d => d * M.ScaleFactor).ToArray();
