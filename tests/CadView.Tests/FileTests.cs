@@ -1,0 +1,190 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using Xunit;
+
+namespace CadView.Tests
+{
+    /// <summary>Открытие, экспорт, групповая обработка и режимы командной строки (за демо-блокировкой).</summary>
+    public class FileTests
+    {
+        static string SampleDxf(string dir)
+        {
+            return Util.Dxf(Path.Combine(dir, "plate.dxf"),
+                0, "SECTION", 2, "HEADER", 9, "$ACADVER", 1, "AC1009", 0, "ENDSEC",
+                0, "SECTION", 2, "TABLES", 0, "TABLE", 2, "LAYER",
+                0, "LAYER", 2, "Контур", 70, 0, 62, 1, 6, "CONTINUOUS",
+                0, "LAYER", 2, "Текст", 70, 0, 62, 5, 6, "CONTINUOUS", 0, "ENDTAB", 0, "ENDSEC",
+                0, "SECTION", 2, "BLOCKS", 0, "BLOCK", 8, "0", 2, "МЕТКА", 70, 2, 10, 0, 20, 0, 30, 0,
+                0, "CIRCLE", 8, "0", 10, 0, 20, 0, 30, 0, 40, 5,
+                0, "ATTDEF", 8, "0", 10, 6, 20, 0, 30, 0, 40, 2.5, 1, "", 2, "НОМЕР", 3, "Номер", 70, 0,
+                0, "ENDBLK", 8, "0", 0, "ENDSEC",
+                0, "SECTION", 2, "ENTITIES",
+                0, "LINE", 8, "Контур", 10, 0, 20, 0, 30, 0, 11, 100, 21, 0, 31, 0,
+                0, "LINE", 8, "Контур", 10, 100, 20, 0, 30, 0, 11, 100, 21, 50, 31, 0,
+                0, "INSERT", 8, "Контур", 66, 1, 2, "МЕТКА", 10, 50, 20, 25, 30, 0,
+                0, "ATTRIB", 8, "Контур", 10, 56, 20, 25, 30, 0, 40, 2.5, 1, "П-7", 2, "НОМЕР", 70, 0,
+                0, "SEQEND", 8, "Контур",
+                0, "TEXT", 8, "Текст", 10, 10, 20, 40, 30, 0, 40, 5, 1, "ПЛИТА",
+                0, "ENDSEC", 0, "EOF");
+        }
+
+        [Fact]
+        public void OpensDxfWithLayersBlockAttributeAndText()
+        {
+            string f = SampleDxf(Util.Dir());
+            Assert.True(Importers.Supported(f));
+            var d = Importers.Open(f);
+            Assert.Equal(f, d.FileName);
+            Assert.Equal(5, d.Layers["Текст"].Color);
+            var ents = d.Layouts[0].Entities;
+            var ins = ents.OfType<InsertE>().Single();
+            Assert.Equal("МЕТКА", ins.Name);
+            Assert.Equal("П-7", ins.Attribs.Single().Value);
+            Assert.Equal("ПЛИТА", ents.OfType<TextE>().Single(t => !(t is AttribE)).Value);
+            var e = d.Extents(0);
+            Assert.Equal(0, e.MinX, 1); Assert.Equal(100, e.MaxX, 1);
+            Assert.Equal(0, e.MinY, 1); Assert.Equal(50, e.MaxY, 1);
+        }
+
+        [Fact]
+        public void UnknownFormatIsRefusedInRussian()
+        {
+            Assert.False(Importers.Supported("a.xyz"));
+            var ex = Assert.ThrowsAny<Exception>(() => Importers.Open("a.xyz"));
+            Assert.Contains("не поддерживается", ex.Message);
+        }
+
+        [Fact]
+        public void PdfExportWithAllLayoutsOpensBackAsPages()
+        {
+            string f = Path.Combine(Util.Dir(), "b.pdf");
+            var doc = Samples.Bracket();
+            Exporter.Save(doc, 0, f, new ExportOptions { PageW = 297, PageH = 210, AllLayouts = true });
+            string txt = File.ReadAllText(f);
+            Assert.StartsWith("%PDF-", txt);
+            Assert.Equal(doc.Layouts.Count, Regex.Matches(txt, @"/Type /Page\b").Count);
+            Assert.Contains("/MediaBox [0 0 841.89 595.276]", txt);
+            var back = Importers.Open(f);
+            Assert.Equal(f, back.FileName);
+            Assert.Equal(doc.Layouts.Count, back.Layouts.Count);
+            var e = back.Extents(0);
+            Assert.True(e.Valid && e.MinX >= 0 && e.MaxX <= 297 && e.MinY >= 0 && e.MaxY <= 210);
+            Assert.True(e.Width > 250 || e.Height > 190);      // вписан в лист с полями
+            Assert.Contains(back.Layouts[0].Entities, x => x is HatchE);   // текст — контурами
+        }
+
+        [Fact]
+        public void PdfPageFitsTheDrawingAtScale()
+        {
+            string f = Path.Combine(Util.Dir(), "s.pdf");
+            var doc = new CadDoc();
+            doc.Layouts[0].Entities.Add(new LineE { P1 = new Pt(0, 0), P2 = new Pt(200, 100) });
+            doc.Prepare();
+            Exporter.Save(doc, 0, f, new ExportOptions { Scale1to = 2, Margin = 5 });
+            Assert.Contains("/MediaBox [0 0 311.811 170.079]", File.ReadAllText(f));   // (100+10) × (50+10) мм
+        }
+
+        [Fact]
+        public void SvgIsSizedInMillimetres()
+        {
+            string f = Path.Combine(Util.Dir(), "b.svg");
+            Exporter.Save(Samples.Bracket(), 0, f, new ExportOptions { PageW = 297, PageH = 210, Landscape = false });
+            var x = System.Xml.Linq.XDocument.Load(f).Root;
+            Assert.Equal("210mm", (string)x.Attribute("width"));
+            Assert.Equal("297mm", (string)x.Attribute("height"));
+            Assert.True(x.Elements().Count(e => e.Name.LocalName == "polyline" || e.Name.LocalName == "polygon") > 10);
+            Assert.Contains(x.Elements(), e => e.Name.LocalName == "text");
+        }
+
+        [Fact]
+        public void RasterHasItsWidthAndTheDrawingsProportions()
+        {
+            string f = Path.Combine(Util.Dir(), "b.png");
+            var doc = Samples.Bracket();
+            Exporter.Save(doc, 0, f, new ExportOptions { RasterWidth = 640 });
+            var e = doc.Extents(0);
+            using (var b = new Bitmap(f))
+            {
+                Assert.Equal(640, b.Width);
+                Assert.Equal((int)Math.Round(640 * e.Height / e.Width), b.Height);
+            }
+            string j = Path.Combine(Util.Dir(), "b.jpg");
+            Exporter.Save(doc, 0, j, new ExportOptions { RasterWidth = 300 });
+            using (var b = Image.FromFile(j)) Assert.Equal(System.Drawing.Imaging.ImageFormat.Jpeg.Guid, b.RawFormat.Guid);
+        }
+
+        [Fact]
+        public void PltDrawsInsideThePage()
+        {
+            string f = Path.Combine(Util.Dir(), "b.plt");
+            Exporter.Save(Samples.Bracket(), 0, f, new ExportOptions { PageW = 297, PageH = 210 });
+            string t = File.ReadAllText(f);
+            Assert.StartsWith("IN;", t);
+            Assert.EndsWith("PU;SP0;\n", t);
+            var moves = Regex.Matches(t, @"PD([-\d,]+);").Cast<Match>().SelectMany(m => m.Groups[1].Value.Split(',').Select(int.Parse)).ToList();
+            Assert.True(moves.Count > 100);
+            for (int i = 0; i + 1 < moves.Count; i += 2)
+            {
+                Assert.InRange(moves[i], 0, 297 * 40);
+                Assert.InRange(moves[i + 1], 0, 210 * 40);
+            }
+        }
+
+        [Fact]
+        public void DxfSaveEndsInTheDemoRefusal()
+        {
+            var ex = Assert.Throws<InvalidOperationException>(() => Exporter.Save(Samples.Bracket(), 0, Path.Combine(Util.Dir(), "b.dxf"), new ExportOptions()));
+            Assert.Contains("Демо-версия", ex.Message);
+            Assert.Equal(".dxf", Exporter.ExtOf(1));
+            Assert.Equal("DXF R12|*.dxf", Exporter.FilterAll.Split('|').Skip(2).Take(2).Aggregate((a, b) => a + "|" + b));
+        }
+
+        [Fact]
+        public void BatchConvertsFilesIntoAFolder()
+        {
+            string dir = Util.Dir(), outDir = Path.Combine(dir, "out");
+            string a = SampleDxf(dir), b = Path.Combine(dir, "bracket.pdf");
+            Exporter.Save(Samples.Bracket(), 0, b, new ExportOptions { PageW = 297, PageH = 210 });
+            using (var f = new BatchForm(new[] { a, b }))
+            {
+                Util.Field<TextBox>(f, "outDir").Text = outDir;
+                Util.Field<ComboBox>(f, "format").SelectedIndex = Array.IndexOf(Exporter.Formats, "SVG|*.svg");
+                Util.Call(f, "Run");
+                var w = Util.Field<System.ComponentModel.BackgroundWorker>(f, "worker");
+                for (int i = 0; i < 600 && w.IsBusy; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+            }
+            Assert.True(File.Exists(Path.Combine(outDir, "plate.svg")));
+            Assert.True(File.Exists(Path.Combine(outDir, "bracket.svg")));
+        }
+
+        [Fact]
+        public void CommandLineModesWorkBehindTheLock()
+        {
+            string dir = Util.Dir(), dxf = SampleDxf(dir);
+            Util.Cli("--info", dxf, Path.Combine(dir, "info.txt"));
+            string info = File.ReadAllText(Path.Combine(dir, "info.txt"));
+            Assert.Contains("Версия: AC1009", info);
+            Assert.Contains("Model: 4 объектов", info);
+            Assert.Contains("Габарит: 100", info);
+
+            Util.Cli("--convert", dxf, Path.Combine(dir, "c.svg"));
+            Assert.Contains("<svg", File.ReadAllText(Path.Combine(dir, "c.svg")));
+
+            Util.Cli("--render-layout", "sample", Path.Combine(dir, "l.png"), "1");
+            using (var b = new Bitmap(Path.Combine(dir, "l.png"))) Assert.Equal(1600, b.Width);
+
+            Util.Cli("--thumb", dxf, Path.Combine(dir, "t.png"));
+            using (var b = new Bitmap(Path.Combine(dir, "t.png"))) Assert.Equal(new Size(256, 256), b.Size);
+
+            Util.Cli("--make-icon", Path.Combine(dir, "a.ico"));
+            var ico = File.ReadAllBytes(Path.Combine(dir, "a.ico"));
+            Assert.Equal(new byte[] { 0, 0, 1, 0, 4, 0 }, ico.Take(6).ToArray());    // значок из четырёх кадров
+
+            Assert.Throws<InvalidOperationException>(() => Util.Cli("--make-samples", Path.Combine(dir, "s")));
+        }
+    }
+}
