@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -7,10 +8,11 @@ using System.Text;
 
 namespace CadView
 {
-    /// <summary>Открытие файлов по расширению: DXF, PDF, STL, OBJ.</summary>
+    /// <summary>Открытие файлов по расширению: DXF, PDF, STL, OBJ, PLT/HPGL, растровые изображения.</summary>
     public static class Importers
     {
-        static readonly string[] exts = { ".dxf", ".pdf", ".stl", ".obj" };
+        static readonly string[] raster = { ".png", ".jpg", ".jpeg", ".bmp", ".tif", ".tiff", ".gif" };
+        static readonly string[] exts = new[] { ".dxf", ".pdf", ".stl", ".obj", ".plt", ".hpgl", ".hpg" }.Concat(raster).ToArray();
 
         public static string Filter
         {
@@ -37,6 +39,22 @@ namespace CadView
                 }
                 case ".stl": return Model(path, Stl(File.ReadAllBytes(path)));
                 case ".obj": return Model(path, Obj(File.ReadAllLines(path)));
+                case ".plt": case ".hpgl": case ".hpg":
+                {
+                    var d = Hpgl(File.ReadAllText(path));
+                    d.FileName = path; d.Prepare();
+                    return d;
+                }
+            }
+            if (raster.Contains(ext))
+            {
+                Bitmap bmp;
+                using (var ms = new MemoryStream(File.ReadAllBytes(path)))       // файл не остаётся занятым
+                using (var im = Image.FromStream(ms)) bmp = new Bitmap(im);
+                var d = new CadDoc { IsRaster = true, FileName = path };
+                d.Layouts[0].Entities.Add(new ImageE { Pos = new Pt(0, 0), U = new Pt(1, 0), V = new Pt(0, 1), Size = new Pt(bmp.Width, bmp.Height), Bmp = bmp, Path = path });
+                d.Prepare();
+                return d;
             }
             throw new NotSupportedException("Формат «" + ext + "» не поддерживается.");
         }
@@ -130,6 +148,62 @@ namespace CadView
             if (m.TriCount == 0) return d;
             m.Finish();
             d.Mesh = m;
+            return d;
+        }
+    
+        /// <summary>HP-GL: IN, SP, PU, PD, PA, PR; 40 шагов плоттера на мм; каждый ход с опущенным пером — полилиния на слое пера.</summary>
+        static CadDoc Hpgl(string text)
+        {
+            var d = new CadDoc();
+            int pen = 1; bool down = false, abs = true;
+            Pt cur = new Pt(0, 0);
+            var run = new List<Pt>();
+            Action flush = () =>
+            {
+                if (run.Count >= 2)
+                {
+                    string layer = "Перо " + pen;
+                    if (!d.Layers.ContainsKey(layer)) d.GetLayer(layer).TrueColor = HpglRenderer.pens[(pen - 1 + HpglRenderer.pens.Length) % HpglRenderer.pens.Length].ToArgb() & 0xFFFFFF;
+                    if (run.Count == 2) d.Layouts[0].Entities.Add(new LineE { P1 = run[0], P2 = run[1], Layer = layer });
+                    else
+                    {
+                        var pl = new LwPolyE { Layer = layer };
+                        foreach (var p in run) pl.V.Add(new Vertex { P = p });
+                        d.Layouts[0].Entities.Add(pl);
+                    }
+                }
+                run = new List<Pt>();
+            };
+            foreach (string ins in text.Split(new[] { ';', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string t = ins.Trim();
+                if (t.Length < 2) continue;
+                string op = t.Substring(0, 2).ToUpperInvariant();
+                var n = new List<double>();
+                foreach (string x in t.Substring(2).Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    double v;
+                    if (double.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out v)) n.Add(v);
+                }
+                switch (op)
+                {
+                    case "IN": flush(); down = false; abs = true; cur = new Pt(0, 0); continue;
+                    case "SP": flush(); pen = n.Count > 0 ? (int)n[0] : 0; continue;
+                    case "PU": flush(); down = false; break;
+                    case "PD": down = true; break;
+                    case "PA": abs = true; break;
+                    case "PR": abs = false; break;
+                    default: continue;          // прочие инструкции пропускаются
+                }
+                if (down && run.Count == 0) run.Add(cur);
+                for (int i = 0; i + 1 < n.Count; i += 2)
+                {
+                    var p = new Pt(n[i] / 40.0, n[i + 1] / 40.0);
+                    cur = abs ? p : cur + p;
+                    if (down) run.Add(cur);
+                }
+            }
+            flush();
             return d;
         }
     }

@@ -14,7 +14,7 @@ namespace CadView
         readonly StringBuilder sb = new StringBuilder();
         readonly double k, ox, oy;
         public string Body { get { return sb.ToString(); } }
-        static readonly Color[] pens = { Color.Black, Color.Red, Color.FromArgb(0, 160, 0), Color.Blue,
+        internal static readonly Color[] pens = { Color.Black, Color.Red, Color.FromArgb(0, 160, 0), Color.Blue,
                                          Color.FromArgb(200, 150, 0), Color.Magenta, Color.Cyan, Color.Gray };
         int pen = -1;
         public HpglRenderer(double k, double ox, double oy) { this.k = k; this.ox = ox; this.oy = oy; }
