@@ -8,11 +8,11 @@ using System.Text;
 
 namespace CadView
 {
-    /// <summary>Открытие файлов по расширению: DXF, PDF, STL, OBJ, PLT/HPGL, растровые изображения.</summary>
+    /// <summary>Открытие файлов по расширению: DXF, DWG (через ODA File Converter), PDF, STL, OBJ, PLT/HPGL, растровые изображения.</summary>
     public static class Importers
     {
         static readonly string[] raster = { ".png", ".jpg", ".jpeg", ".bmp", ".tif", ".tiff", ".gif" };
-        static readonly string[] exts = new[] { ".dxf", ".pdf", ".stl", ".obj", ".plt", ".hpgl", ".hpg" }.Concat(raster).ToArray();
+        static readonly string[] exts = new[] { ".dxf", ".dwg", ".pdf", ".stl", ".obj", ".plt", ".hpgl", ".hpg" }.Concat(raster).ToArray();
 
         public static string Filter
         {
@@ -31,6 +31,7 @@ namespace CadView
             switch (ext)
             {
                 case ".dxf": return WithFaces(DxfReader.Load(path));
+                case ".dwg": return WithFaces(Dwg(path));
                 case ".pdf":
                 {
                     var d = PdfImport.Load(path);
@@ -205,6 +206,43 @@ namespace CadView
             }
             flush();
             return d;
+        }
+    
+        /// <summary>DWG → DXF внешней программой ODA File Converter во временную папку.
+        /// Где она — из переменной среды ODA_FILE_CONVERTER, иначе из обычного места установки.</summary>
+        static CadDoc Dwg(string path)
+        {
+            string exe = Environment.GetEnvironmentVariable("ODA_FILE_CONVERTER");
+            if (string.IsNullOrEmpty(exe))
+            {
+                string oda = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "ODA");
+                exe = (Directory.Exists(oda) ? Directory.GetDirectories(oda, "ODAFileConverter*").OrderBy(x => x).Select(x => Path.Combine(x, "ODAFileConverter.exe")).LastOrDefault(File.Exists) : null)
+                      ?? "/usr/bin/ODAFileConverter";
+            }
+            if (!File.Exists(exe)) throw new FileNotFoundException("Для открытия DWG нужна программа ODA File Converter: не найдена (" + exe + "). Укажите её в переменной среды ODA_FILE_CONVERTER.");
+            string tmp = Path.Combine(Path.GetTempPath(), "cadview_dwg_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(tmp);
+            try
+            {
+                string full = Path.GetFullPath(path);
+                var psi = new System.Diagnostics.ProcessStartInfo(exe, "\"" + Path.GetDirectoryName(full) + "\" \"" + tmp + "\" ACAD2018 DXF 0 1 \"" + Path.GetFileName(full) + "\"")
+                    { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
+                      StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
+                string msg;
+                using (var p = System.Diagnostics.Process.Start(psi))
+                {
+                    var err = p.StandardError.ReadToEndAsync();
+                    msg = p.StandardOutput.ReadToEnd();
+                    p.WaitForExit();
+                    msg = (msg + err.Result).Trim();
+                }
+                string dxf = Directory.GetFiles(tmp, "*.dxf", SearchOption.AllDirectories).FirstOrDefault();
+                if (dxf == null) throw new InvalidDataException("ODA File Converter не создал DXF из «" + Path.GetFileName(path) + "»" + (msg.Length > 0 ? ": " + msg : "."));
+                var d = DxfReader.Load(dxf);
+                d.FileName = path;
+                return d;
+            }
+            finally { try { Directory.Delete(tmp, true); } catch { } }
         }
     }
 }
