@@ -10,13 +10,13 @@ using System.Text;
 
 namespace CadView
 {
-    /// <summary>Сохранение и экспорт листа: PDF, DXF R12, SVG, растр, EMF, PLT.</summary>
+    /// <summary>Сохранение и экспорт листа: PDF, DXF R12, SVG, растр, EMF, PLT, G-код.</summary>
     public static class Exporter
     {
         public static readonly string[] Formats =
         {
             "PDF|*.pdf", "DXF R12|*.dxf", "SVG|*.svg", "PNG|*.png", "JPG|*.jpg", "BMP|*.bmp",
-            "TIFF|*.tif", "GIF|*.gif", "EMF|*.emf", "PLT|*.plt"
+            "TIFF|*.tif", "GIF|*.gif", "EMF|*.emf", "PLT|*.plt", "G-код|*.nc"
         };
 
         public static string FilterAll { get { return string.Join("|", Formats); } }
@@ -34,6 +34,7 @@ namespace CadView
                 case ".png": case ".jpg": case ".jpeg": case ".bmp": case ".tif": case ".tiff": case ".gif": SaveRaster(doc, layout, path, o); break;
                 case ".emf": SaveEmf(doc, layout, path, o); break;
                 case ".plt": SavePlt(doc, layout, path, o); break;
+                case ".nc": SaveGcode(doc, layout, path, o); break;
                 default: throw new NotSupportedException("Формат «" + ext + "» не поддерживается для сохранения.");
             }
         }
@@ -98,6 +99,38 @@ namespace CadView
             var r = new HpglRenderer(k, ox, oy) { PixelSize = 0.08 / k };
             doc.RenderLayout(r, layout, o.Render());
             File.WriteAllText(path, "IN;\n" + r.Body + "PU;SP0;\n", Encoding.ASCII);
+        }
+
+        /// <summary>G-код: каждая полилиния и каждое кольцо заливки — контур; мм, абсолютные координаты × GScale.</summary>
+        static void SaveGcode(CadDoc doc, int layout, string path, ExportOptions o)
+        {
+            var r = new CollectRenderer { TextAsOutlines = o.GText, PixelSize = doc.Diag / 4000 };
+            doc.RenderLayout(r, layout, o.Render());
+            var contours = new List<List<Pt>>();
+            foreach (var it in r.Items)
+            {
+                if (it.Pts != null && it.Pts.Count > 0) contours.Add(it.Closed && it.Pts.Count > 2 ? it.Pts.Concat(new[] { it.Pts[0] }).ToList() : it.Pts);
+                if (it.Rings != null) contours.AddRange(it.Rings.Where(x => x.Count > 2).Select(x => x.Concat(new[] { x[0] }).ToList()));
+            }
+            var inv = CultureInfo.InvariantCulture;
+            Func<double, string> f = v => v.ToString("0.###", inv);
+            Func<Pt, string> xy = p => "X" + f(p.X * o.GScale) + " Y" + f(p.Y * o.GScale);
+            var sb = new StringBuilder("G21\nG90\n");
+            foreach (var c in contours)
+            {
+                if (o.Machine == GcodeMachine.Фрезерный_станок) sb.Append("G0 Z").Append(f(o.SafeZ)).Append('\n');
+                sb.Append("G0 ").Append(xy(c[0])).Append('\n');
+                switch (o.Machine)
+                {
+                    case GcodeMachine.Фрезерный_станок: sb.Append("G1 Z").Append(f(o.CutZ)).Append(" F").Append(f(o.PlungeFeed)).Append('\n'); break;
+                    case GcodeMachine.Лазер: sb.Append("M3 S").Append(f(o.PowerS)).Append('\n'); break;
+                    case GcodeMachine.Плазма: sb.Append("M3\nG4 P").Append(f(o.PierceDelay)).Append('\n'); break;
+                }
+                for (int i = 1; i < c.Count; i++) sb.Append("G1 ").Append(xy(c[i])).Append(i == 1 ? " F" + f(o.Feed) : "").Append('\n');
+                sb.Append(o.Machine == GcodeMachine.Фрезерный_станок ? "G0 Z" + f(o.SafeZ) : "M5").Append('\n');
+            }
+            sb.Append("M30\n");
+            File.WriteAllText(path, sb.ToString(), Encoding.ASCII);
         }
 
         /// <summary>Растр шириной RasterWidth, высота — по пропорциям чертежа.</summary>
