@@ -59,7 +59,7 @@ namespace CadView
             }
             throw new NotSupportedException("Формат «" + ext + "» не поддерживается.");
         }
-    
+
         static CadDoc Model(string path, Mesh3D m)
         {
             m.Finish();
@@ -151,7 +151,7 @@ namespace CadView
             d.Mesh = m;
             return d;
         }
-    
+
         /// <summary>HP-GL: IN, SP, PU, PD, PA, PR; 40 шагов плоттера на мм; каждый ход с опущенным пером — полилиния на слое пера.</summary>
         static CadDoc Hpgl(string text)
         {
@@ -207,7 +207,7 @@ namespace CadView
             flush();
             return d;
         }
-    
+
         /// <summary>DWG → DXF внешней программой ODA File Converter во временную папку.
         /// Где она — из переменной среды ODA_FILE_CONVERTER, иначе из обычного места установки.</summary>
         static CadDoc Dwg(string path)
