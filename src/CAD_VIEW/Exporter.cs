@@ -136,9 +136,7 @@ namespace CadView
         /// <summary>Растр шириной RasterWidth, высота — по пропорциям чертежа.</summary>
         public static void SaveRaster(CadDoc doc, int layout, string path, ExportOptions o)
         {
-            var b = doc.Extents(layout);
-            int w = Math.Max(1, o.RasterWidth);
-            int h = b.Valid && b.Width > 0 ? (int)Math.Max(1, Math.Min(20000, Math.Round(w * b.Height / b.Width))) : w;
+            var sz = RasterSize(doc, layout, o);
             ImageFormat f;
             switch (Path.GetExtension(path).ToLowerInvariant())
             {
@@ -148,7 +146,15 @@ namespace CadView
                 case ".gif": f = ImageFormat.Gif; break;
                 default: f = ImageFormat.Png; break;
             }
-            using (var bmp = RenderBitmap(doc, layout, w, h, o)) bmp.Save(path, f);
+            using (var bmp = RenderBitmap(doc, layout, sz.Width, sz.Height, o)) bmp.Save(path, f);
+        }
+
+        // ширина RasterWidth, высота по пропорциям чертежа
+        static Size RasterSize(CadDoc doc, int layout, ExportOptions o)
+        {
+            var b = doc.Extents(layout);
+            int w = Math.Max(1, o.RasterWidth);
+            return new Size(w, b.Valid && b.Width > 0 ? (int)Math.Max(1, Math.Min(20000, Math.Round(w * b.Height / b.Width))) : w);
         }
 
         /// <summary>Лист (или область region) вписанным и по центру в картинку w × h на фоне параметров.</summary>
@@ -176,17 +182,15 @@ namespace CadView
         /// <summary>EMF (вектор GDI+): работает только в Windows — libgdiplus метафайлы не записывает.</summary>
         public static void SaveEmf(CadDoc doc, int layout, string path, ExportOptions o)
         {
-            var b = doc.Extents(layout);
-            int w = Math.Max(1, o.RasterWidth);
-            int h = b.Valid && b.Width > 0 ? (int)Math.Max(1, Math.Round(w * b.Height / b.Width)) : w;
+            var sz = RasterSize(doc, layout, o);
             using (var screen = new Bitmap(1, 1))
             using (var sg = Graphics.FromImage(screen))
             {
                 IntPtr hdc = sg.GetHdc();
                 try
                 {
-                    using (var mf = new Metafile(path, hdc, new RectangleF(0, 0, w, h), MetafileFrameUnit.Pixel, EmfType.EmfPlusDual))
-                    using (var g = Graphics.FromImage(mf)) Draw(g, doc, layout, w, h, o);
+                    using (var mf = new Metafile(path, hdc, new RectangleF(0, 0, sz.Width, sz.Height), MetafileFrameUnit.Pixel, EmfType.EmfPlusDual))
+                    using (var g = Graphics.FromImage(mf)) Draw(g, doc, layout, sz.Width, sz.Height, o);
                 }
                 finally { sg.ReleaseHdc(hdc); }
             }

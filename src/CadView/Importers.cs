@@ -32,40 +32,33 @@ namespace CadView
             {
                 case ".dxf": return WithFaces(DxfReader.Load(path));
                 case ".dwg": return WithFaces(Dwg(path));
-                case ".pdf":
-                {
-                    var d = PdfImport.Load(path);
-                    d.FileName = path; d.Prepare();
-                    return d;
-                }
+                case ".pdf": return Named(PdfImport.Load(path), path);
                 case ".stl": return Model(path, Stl(File.ReadAllBytes(path)));
                 case ".obj": return Model(path, Obj(File.ReadAllLines(path)));
-                case ".plt": case ".hpgl": case ".hpg":
-                {
-                    var d = Hpgl(File.ReadAllText(path));
-                    d.FileName = path; d.Prepare();
-                    return d;
-                }
+                case ".plt": case ".hpgl": case ".hpg": return Named(Hpgl(File.ReadAllText(path)), path);
             }
             if (raster.Contains(ext))
             {
                 Bitmap bmp;
                 using (var ms = new MemoryStream(File.ReadAllBytes(path)))       // файл не остаётся занятым
                 using (var im = Image.FromStream(ms)) bmp = new Bitmap(im);
-                var d = new CadDoc { IsRaster = true, FileName = path };
+                var d = new CadDoc { IsRaster = true };
                 d.Layouts[0].Entities.Add(new ImageE { Pos = new Pt(0, 0), U = new Pt(1, 0), V = new Pt(0, 1), Size = new Pt(bmp.Width, bmp.Height), Bmp = bmp, Path = path });
-                d.Prepare();
-                return d;
+                return Named(d, path);
             }
             throw new NotSupportedException("Формат «" + ext + "» не поддерживается.");
+        }
+
+        static CadDoc Named(CadDoc d, string path)
+        {
+            d.FileName = path; d.Prepare();
+            return d;
         }
 
         static CadDoc Model(string path, Mesh3D m)
         {
             m.Finish();
-            var d = new CadDoc { Mesh = m, FileName = path };
-            d.Prepare();
-            return d;
+            return Named(new CadDoc { Mesh = m }, path);
         }
 
         // новая часть сетки — следующим цветом палитры

@@ -28,9 +28,10 @@ namespace CadView.Tests
 
         void Type(params string[] inputs) { foreach (var s in inputs) Assert.True(v.InputValue(s), s); }
 
-        internal static void Click(CadViewControl c, Pt w)
+        internal static void Click(CadViewControl c, Pt w) { Click(c, c.ToScreen(w)); }
+
+        static void Click(CadViewControl c, System.Drawing.PointF s)
         {
-            var s = c.ToScreen(w);
             typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, (int)Math.Round(s.X), (int)Math.Round(s.Y), 0) });
         }
@@ -162,7 +163,7 @@ namespace CadView.Tests
             Assert.Equal(12, w.Z, 3);
             Assert.Equal(120 * 80, d.Mesh.FaceArea(tri, out int n), 3);
             v.SetTool(Tool.Face3D);
-            Click3D(left);
+            Click(v, v.V3.Screen(left));
             Assert.Equal("Площадь грани: 9600 ед.² (2 треуг.)", results.Last());
             v.V3.SectionAxis = 0; v.V3.SectionPos = 0.5;
             v.V3.Render(v.Width, v.Height);
@@ -170,13 +171,6 @@ namespace CadView.Tests
             Assert.False(v.V3.Pick((int)sr.X, (int)sr.Y, out w, out tri));
             s = v.V3.Screen(left);
             Assert.True(v.V3.Pick((int)s.X, (int)s.Y, out w, out tri));
-        }
-
-        void Click3D(Pt world)
-        {
-            var s = v.V3.Screen(world);
-            typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(v, new object[] { new MouseEventArgs(MouseButtons.Left, 1, (int)s.X, (int)s.Y, 0) });
         }
     }
 }
