@@ -275,7 +275,7 @@ public static class G {
     private static System.Text.RegularExpressions.Regex mtStack =
         new System.Text.RegularExpressions.Regex(@"\\S([^;]*?)[\^/#]([^;]*?);", System.Text.RegularExpressions.RegexOptions.Compiled);
     private static System.Text.RegularExpressions.Regex mtFont =
-        new System.Text.RegularExpressions.Regex(@"\\[fF][^;]*;|\\[HhWwQqTtAaCc][^;\\]*;|\\[pP][^;]*;|\\[LlOoKkNn]",
+        new System.Text.RegularExpressions.Regex(@"\\[fF][^;]*;|\\[HhWwQqTtAaCc][^;\\]*;|\\p[^;]*;|\\[LlOoKkNn]",
                                                 System.Text.RegularExpressions.RegexOptions.Compiled);
 
     /// <summary>Спецкоды MTEXT в обычный текст, строки по абзацам.</summary>

@@ -47,7 +47,7 @@ public static class DxfReader {
 
     static List<GP> ReadAscii(byte[] bytes) {
         var enc = DetectEncoding(bytes);
-        string text = enc.GetString(bytes);
+        string text = enc.GetString(bytes).TrimStart('\uFEFF');
         var pairs = new List<GP>(text.Length / 12);
         int pos = 0, len = text.Length;
         Func<string> line = () => {

@@ -84,6 +84,7 @@ namespace CadView
             bar.Maximum = list.Count; bar.Value = 0; start.Text = "Стоп";
             worker = new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true };
             int ok = 0, fail = 0;
+            var written = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             worker.DoWork += (s, e) =>
             {
                 for (int i = 0; i < list.Count; i++)
@@ -94,8 +95,9 @@ namespace CadView
                     {
                         var doc = Importers.Open(src);
                         string p = Path.Combine(dir, Path.GetFileNameWithoutExtension(src) + ext); int n = 1;
-                        while (File.Exists(p) && string.Equals(Path.GetFullPath(p), Path.GetFullPath(src), StringComparison.OrdinalIgnoreCase))
+                        while (written.Contains(Path.GetFullPath(p)) || File.Exists(p) && string.Equals(Path.GetFullPath(p), Path.GetFullPath(src), StringComparison.OrdinalIgnoreCase))
                             p = Path.Combine(dir, Path.GetFileNameWithoutExtension(src) + "_" + n++ + ext);
+                        written.Add(Path.GetFullPath(p));
                         Exporter.Save(doc, 0, p, o);
                         Log("OK   " + Path.GetFileName(src) + "  →  " + p); ok++;
                     }

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
@@ -48,6 +49,47 @@ namespace CadView.Tests
             var e = d.Extents(0);
             Assert.Equal(0, e.MinX, 1); Assert.Equal(100, e.MaxX, 1);
             Assert.Equal(0, e.MinY, 1); Assert.Equal(50, e.MaxY, 1);
+
+            string bom = Path.Combine(Path.GetDirectoryName(f), "bom.dxf");      // UTF-8 с меткой порядка байтов
+            File.WriteAllText(bom, File.ReadAllText(f, Encoding.GetEncoding(1251)), new UTF8Encoding(true));
+            var b = Importers.Open(bom);
+            Assert.Equal("AC1009", b.Version);
+            Assert.Equal(5, b.Layers["Текст"].Color);
+        }
+
+        [Fact]
+        public void NegativeZInsertAndTextAreMirroredAboutTheYAxis()
+        {
+            string f = Util.Dxf(Path.Combine(Util.Dir(), "negz.dxf"),
+                0, "SECTION", 2, "BLOCKS", 0, "BLOCK", 8, "0", 2, "Ф", 70, 0, 10, 0, 20, 0, 30, 0,
+                0, "LINE", 8, "0", 10, 0, 20, 0, 30, 0, 11, 40, 21, 0, 31, 0, 0, "ENDBLK", 8, "0", 0, "ENDSEC",
+                0, "SECTION", 2, "ENTITIES",
+                0, "INSERT", 8, "0", 2, "Ф", 10, 100, 20, 0, 30, 0, 50, 30, 210, 0, 220, 0, 230, -1,
+                0, "TEXT", 8, "0", 10, 100, 20, -40, 30, 0, 40, 8, 1, "Т", 50, 30, 210, 0, 220, 0, 230, -1,
+                0, "ENDSEC", 0, "EOF");
+            var d = Importers.Open(f);
+            var ins = d.Layouts[0].Entities.OfType<InsertE>().Single();
+            var ocs = new Pt(0, 0, -1);
+            double c = Math.Round(Math.Cos(Math.PI / 6), 9), s = 0.5;     // 30°
+            foreach (var q in new[] { new Pt(40, 0), new Pt(0, 20) })
+            {
+                var want = G.OcsToWcs(new Pt(100 + q.X * c - q.Y * s, q.X * s + q.Y * c), ocs);
+                var got = ins.BlockMatrix(d.Blocks["Ф"]).Apply(q);
+                Assert.Equal(want.X, got.X, 6); Assert.Equal(want.Y, got.Y, 6);
+            }
+            var t = d.Layouts[0].Entities.OfType<TextE>().Single();
+            var ctx = new DrawCtx { R = new BoundsRenderer(), Doc = d, Opt = new RenderOptions() };
+            var fr = t.Run(ctx).Frame;                      // ось X текста — зеркальная к 30°, буквы отражены
+            Assert.Equal(new[] { -c, s, s, c, -100, -40 }, new[] { fr.A, fr.B, fr.C, fr.D, fr.E, fr.F }.Select(x => Math.Round(x, 9)));
+            t.Transform(M2.Translate(5, 5));                // перенос зеркального текста его не поворачивает
+            fr = t.Run(ctx).Frame;
+            Assert.Equal(new[] { -c, s, s, c, -95, -35 }, new[] { fr.A, fr.B, fr.C, fr.D, fr.E, fr.F }.Select(x => Math.Round(x, 9)));
+        }
+
+        [Fact]
+        public void MTextParagraphBeforeAFormatCodeKeepsItsText()
+        {
+            Assert.Equal(new[] { "Строка", "вторая крупно" }, G.MTextPlain("Строка\\Pвторая \\H5;крупно"));
         }
 
         [Fact]
@@ -141,15 +183,22 @@ namespace CadView.Tests
             Assert.Contains("Демо-версия", ex.Message);
             Assert.Equal(".dxf", Exporter.ExtOf(1));
             Assert.Equal("DXF R12|*.dxf", Exporter.FilterAll.Split('|').Skip(2).Take(2).Aggregate((a, b) => a + "|" + b));
+
+            var w = new DxfOut(new CadDoc());                // объекты пишутся и за блокировкой: TEXT с выравниванием по середине
+            new TextE { Value = "Т", Pos = new Pt(1, 2), Align = new Pt(5, 2), HAlign = 1, VAlign = 2 }.Write(w);
+            string f = Path.Combine(Util.Dir(), "t.dxf");
+            File.WriteAllText(f, "0\r\nSECTION\r\n2\r\nENTITIES\r\n" + Util.Field<StringBuilder>(w, "sb") + "0\r\nENDSEC\r\n0\r\nEOF\r\n", Encoding.GetEncoding(1251));
+            var t = (TextE)Importers.Open(f).Layouts[0].Entities.Single();
+            Assert.Equal(1, t.HAlign); Assert.Equal(2, t.VAlign);
         }
 
         [Fact]
         public void BatchConvertsFilesIntoAFolder()
         {
             string dir = Util.Dir(), outDir = Path.Combine(dir, "out");
-            string a = SampleDxf(dir), b = Path.Combine(dir, "bracket.pdf");
+            string a = SampleDxf(dir), b = Path.Combine(dir, "bracket.pdf"), a2 = SampleDxf(Directory.CreateDirectory(Path.Combine(dir, "sub")).FullName);
             Exporter.Save(Samples.Bracket(), 0, b, new ExportOptions { PageW = 297, PageH = 210 });
-            using (var f = new BatchForm(new[] { a, b }))
+            using (var f = new BatchForm(new[] { a, b, a2 }))
             {
                 Util.Field<TextBox>(f, "outDir").Text = outDir;
                 Util.Field<ComboBox>(f, "format").SelectedIndex = Array.IndexOf(Exporter.Formats, "SVG|*.svg");
@@ -159,6 +208,7 @@ namespace CadView.Tests
             }
             Assert.True(File.Exists(Path.Combine(outDir, "plate.svg")));
             Assert.True(File.Exists(Path.Combine(outDir, "bracket.svg")));
+            Assert.True(File.Exists(Path.Combine(outDir, "plate_1.svg")));    // одноимённый файл из другой папки не затирает первый
         }
 
         [Fact]

@@ -124,6 +124,25 @@ namespace CadView.Tests
         }
 
         [Fact]
+        public void FractionalHeightAndScaleUnderADotCulture()
+        {
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+            try
+            {
+                answers.Enqueue("Т"); answers.Enqueue("2.5");
+                v.SetTool(Tool.Text); Click(v, new Pt(600, 300));
+                Assert.Equal(2.5, ((TextE)Ents.Last()).Height);
+                var line = new LineE { P1 = new Pt(0, 0), P2 = new Pt(10, 0) };
+                v.AddEntities("t", new[] { line });
+                v.OSnap = false; v.Selection.Clear(); v.Selection.Add(line);
+                answers.Enqueue("1.5");
+                v.SetTool(Tool.Scale); Type("0;0");
+                Assert.Equal(15, v.Selection.Single().Length, 9);
+            }
+            finally { Thread.CurrentThread.CurrentCulture = new CultureInfo("ru-RU"); }
+        }
+
+        [Fact]
         public void FindTextFindsTextsAndAttributes()
         {
             using (var f = new FindTextForm(v))

@@ -149,7 +149,8 @@ namespace CadView
             Pos = m.Apply(Pos); Align = m.Apply(Align);
             var dir = M2.Rotate(Rotation * Math.PI / 180) * M2.Scale((Gen & 2) != 0 ? -1 : 1, 1);
             var comb = m * dir;
-            Rotation = Math.Atan2(comb.B, comb.A) * 180 / Math.PI;
+            double sg = comb.Det < 0 ? -1 : 1;
+            Rotation = Math.Atan2(sg * comb.B, sg * comb.A) * 180 / Math.PI;
             if (comb.Det < 0) Gen |= 2; else Gen &= ~2;
             Height *= m.ScaleFactor;
         }
@@ -159,7 +160,7 @@ namespace CadView
             {
                 // X_w = -px  =>  mirror about the OCS Y-axis: negate the OCS X of the anchor and rotation
                 Pos = new Pt(-Pos.X, Pos.Y, 0); Align = new Pt(-Align.X, Align.Y, 0);
-                Rotation = 180 - Rotation; Gen ^= 2;
+                Rotation = -Rotation; Gen ^= 2;
                 Extrusion = new Pt(0, 0, 1);
             }
         }
@@ -172,6 +173,7 @@ namespace CadView
         {
             w.Head(Type == "ATTRIB" ? "ATTRIB" : Type == "ATTDEF" ? "ATTDEF" : "TEXT", this);
             WriteBody(w);
+            if (VAlign != 0) w.I(73, VAlign);
         }
         protected void WriteBody(DxfOut w)
         {

@@ -79,7 +79,7 @@ namespace CadView
 
         protected override void DeepCopy()
         {
-            V = V.Select(v => new Vertex { P = v.P, Bulge = v.Bulge, W0 = v.W0, W1 = v.W1, Flags = v.Flags }).ToList();
+            V = V.Select(v => new Vertex { P = v.P, Bulge = v.Bulge, W0 = v.W0, W1 = v.W1, Flags = v.Flags, Face = v.Face }).ToList();
         }
         public override IEnumerable<KeyValuePair<Pt, int>> Snaps()
         {

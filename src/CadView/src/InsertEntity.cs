@@ -52,7 +52,7 @@ public class InsertE : Entity {
 
   public override void NormalizeOcs() {
     if (!NegZ) return;
-    Pos = new Pt(-Pos.X, Pos.Y, 0); Rotation = 180.0 - Rotation; Sx = -Sx; Extrusion = new Pt(0, 0, 1);
+    Pos = new Pt(-Pos.X, Pos.Y, 0); Rotation = -Rotation; Sx = -Sx; ColSp = -ColSp; Extrusion = new Pt(0, 0, 1);
   }
   protected override void DeepCopy() { Attribs = Attribs.Select(a => (AttribE)a.Clone()).ToList(); }
 
