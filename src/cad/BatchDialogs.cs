@@ -95,9 +95,9 @@ namespace CadView
                     {
                         var doc = Importers.Open(src);
                         string p = Path.Combine(dir, Path.GetFileNameWithoutExtension(src) + ext); int n = 1;
-                        while (written.Contains(Path.GetFullPath(p)) || File.Exists(p) && string.Equals(Path.GetFullPath(p), Path.GetFullPath(src), StringComparison.OrdinalIgnoreCase))
+                        while (written.Contains(p) || File.Exists(p) && string.Equals(Path.GetFullPath(p), Path.GetFullPath(src), StringComparison.OrdinalIgnoreCase))
                             p = Path.Combine(dir, Path.GetFileNameWithoutExtension(src) + "_" + n++ + ext);
-                        written.Add(Path.GetFullPath(p));
+                        written.Add(p);
                         Exporter.Save(doc, 0, p, o);
                         Log("OK   " + Path.GetFileName(src) + "  →  " + p); ok++;
                     }

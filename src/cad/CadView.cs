@@ -548,7 +548,7 @@ namespace CadView
                         if (string.IsNullOrEmpty(txt)) break;
                         double h = Math.Max(1e-6, 20 / Scale);
                         string hs = AskText != null ? AskText("Высота текста", F(h)) : null;
-                        if (hs != null && double.TryParse(hs.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var hh) && hh > 0) h = hh;
+                        if (hs != null && G.ParseD(hs.Replace(',', '.')) is var hh && hh > 0) h = hh;
                         AddEntities("Текст", new[] { new TextE { Value = txt, Pos = p, Height = h, Layer = CurrentLayer } });
                         break;
                     }
@@ -659,7 +659,7 @@ namespace CadView
                     if (pts.Count == 1)
                     {
                         string s = AskText != null ? AskText("Коэффициент масштаба", "2") : null;
-                        if (s != null && double.TryParse(s.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var k) && k > 0)
+                        if (s != null && G.ParseD(s.Replace(',', '.')) is var k && k > 0)
                         {
                             var tm = M2.Translate(pts[0].X, pts[0].Y) * M2.Scale(k, k) * M2.Translate(-pts[0].X, -pts[0].Y);
                             TransformSelection(tm, false, "Масштаб");
