@@ -1,97 +1,137 @@
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace CadView
 {
-    /// <summary>
-    /// Демо-версия: блокировка сохранения/экспорта + приглашение купить.
-    /// </summary>
-    public static class Demo
+    static class Program
     {
-        public const bool On = true;
-        public const string Product = "DORREZO CADView";
-        public const string BuyUrl = "https://store.example/kupit/?p=cad";
-
-        /// <summary>Вызывать перед каждым сохранением/экспортом. true = заблокировать.</summary>
-        public static bool Block(IWin32Window owner, string what)
+        [STAThread]
+        static void Main(string[] args)
         {
-            ShowBuy(owner, what);
-            return true;
-        }
-
-        /// <summary>Бросить внутреннее исключение (для кода, который должен упасть в демо).</summary>
-        public static void Guard()
-        {
-            throw new InvalidOperationException("Демо-версия: сохранение и экспорт доступны в полной версии — " + BuyUrl);
-        }
-
-        public static void OpenBuyPage()
-        {
-            try { System.Diagnostics.Process.Start(BuyUrl); }
-            catch { MessageBox.Show("Откройте в браузере: " + BuyUrl, Product); }
-        }
-
-        public static void ShowBuy(IWin32Window owner, string what = null)
-        {
-            using (var f = new Form
+            if (args.Length > 0 && args[0].StartsWith("--")) args = new string[0];
+            if (args.Length >= 2 && args[0].StartsWith("--"))
             {
-                Text = "DORREZO CADView — демо-версия",
-                FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false,
-                StartPosition = owner == null ? FormStartPosition.CenterScreen : FormStartPosition.CenterParent,
-                ClientSize = new Size(470, 210), Font = new Font("Segoe UI", 9.5f), ShowInTaskbar = false,
-                BackColor = Color.White
-            })
-            {
-                var lb = new Label
-                {
-                    Text = string.IsNullOrEmpty(what) ? "Доступно в полной версии" : what + " — в полной версии",
-                    Font = new Font("Segoe UI", 12.5f, FontStyle.Bold), AutoSize = false, Left = 20, Top = 18, Width = 430, Height = 28
-                };
-                var tb = new Label
-                {
-                    Text = "Это демо-версия для знакомства с программой: все инструменты работают, но сохранение, экспорт и конвертация (PDF, DXF, SVG, растр, G-код), копирование в буфер и печать отключены.\n\nКупите лицензию — получите полную версию сразу после оплаты.",
-                    AutoSize = false, Left = 20, Top = 52, Width = 430, Height = 96, ForeColor = Color.FromArgb(60, 64, 72)
-                };
-                var bb = new Button
-                {
-                    Text = "Купить полную версию", Left = 20, Top = 160, Width = 210, Height = 34,
-                    BackColor = Color.FromArgb(0, 122, 74), ForeColor = Color.White, FlatStyle = FlatStyle.Flat,
-                    Font = new Font("Segoe UI", 10f, FontStyle.Bold)
-                };
-                bb.FlatAppearance.BorderSize = 0;
-                bb.Click += delegate { OpenBuyPage(); f.Close(); };
-                var cc = new Button
-                {
-                    Text = "Продолжить демо", Left = 300, Top = 160, Width = 150, Height = 34,
-                    DialogResult = DialogResult.Cancel
-                };
-                f.Controls.AddRange(new Control[] { lb, tb, bb, cc });
-                f.AcceptButton = bb; f.CancelButton = cc;
-                f.ShowDialog(owner);
+                RunCli(args);
+                return;
             }
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.ThreadException += delegate(object s, System.Threading.ThreadExceptionEventArgs e) { MessageBox.Show("Ошибка: " + e.Exception.Message, "CADView", MessageBoxButtons.OK, MessageBoxIcon.Error); };
+            Application.Run(new MainForm(args));
         }
 
-        /// <summary>Полупрозрачная наклонная надпись ДЕМО-ВЕРСИЯ по центру холста.</summary>
-        public static void Watermark(Graphics g, Rectangle r)
+        /// <summary>Режимы без окна:
+        ///   --convert in.dxf out.pdf|svg|png|mesh   --render-layout in.dxf|sample out.png N   --render-3d in out.png [sectionPos]
+        ///   --snap-ui dir   --thumb in.dxf out.png   --info in.dxf out.txt</summary>
+        static void RunCli(string[] a)
         {
-            if (r.Width < 50 || r.Height < 50) return;
-            var st = g.Save();
-            g.SmoothingMode = SmoothingMode.AntiAlias; g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
-            g.TranslateTransform(r.X + r.Width / 2f, r.Y + r.Height / 2f);
-            g.RotateTransform(-24f);
-            float sz = Math.Max(28f, Math.Min(r.Width, r.Height) / 7f);
-            using (var font = new Font("Segoe UI", sz, FontStyle.Bold, GraphicsUnit.Pixel))
-            using (var br = new SolidBrush(Color.FromArgb(38, 200, 0, 0)))
-            using (var fmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+            switch (a[0])
             {
-                g.DrawString("ДЕМО-ВЕРСИЯ", font, br, 0f, -sz * 0.6f, fmt);
-                using (var small = new Font("Segoe UI", sz * 0.32f, FontStyle.Bold, GraphicsUnit.Pixel))
-                    g.DrawString("store.example — купить полную версию", small, br, 0f, sz * 0.45f, fmt);
+                case "--make-icon":
+                    Func<int,Bitmap> draw=delegate(int s){
+                        Bitmap b=new Bitmap(s,s);
+                        using(Graphics g=Graphics.FromImage(b)){
+                            g.SmoothingMode=System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                            g.ScaleTransform(s/32f,s/32f);
+                            using(SolidBrush face=new SolidBrush(Color.FromArgb(0,99,177))) g.FillRectangle(face,1,1,30,30);
+                            using(Pen p=new Pen(Color.White,2.2f)){
+                                g.DrawEllipse(p,6,8,14,14);                  // окружность
+                                g.DrawLine(p,4,26,28,26);                    // линия
+                                g.DrawLine(p,22,6,22,26);                    // слой/оси
+                            }
+                            using(SolidBrush y=new SolidBrush(Color.FromArgb(255,200,60)))   // 3D-заметка в углу
+                                g.FillPolygon(y,new[]{new PointF(22,4),new PointF(28,10),new PointF(22,16)});
+                        } return b; };
+                    IcoWriter.Write(a[1],new[]{draw(256),draw(48),draw(32),draw(16)});
+                    return;
+                case "--make-samples":
+                    Directory.CreateDirectory(a[1]);
+                    new DxfOut(Samples.Bracket()).Save(Path.Combine(a[1],"Кронштейн.dxf"),0);
+                    Samples.WriteStl(Samples.Part(),Path.Combine(a[1],"Деталь.stl"));
+                    return;
+                case "--convert":
+                {
+                    var d=Importers.Open(a[1]);
+                    var o=new ExportOptions{PageW=297,PageH=210};
+                    if(a.Length>3)o.RasterWidth=int.Parse(a[3]);
+                    Exporter.Save(d,0,a[2],o);
+                    return;
+                }
+                case "--render-layout":
+                {
+                    CadDoc d=a[1]=="sample"?Samples.Bracket():Importers.Open(a[1]);
+                    Exporter.SaveRaster(d,int.Parse(a[3]),a[2],new ExportOptions{RasterWidth=1600});
+                    return;
+                }
+                case "--render-3d":
+                {
+                    var d=Importers.Open(a[1]);
+                    var v=new Viewer3D(); v.SetMesh(d.Mesh);
+                    if(a.Length>3){v.SectionAxis=0;v.SectionPos=double.Parse(a[3],System.Globalization.CultureInfo.InvariantCulture);}
+                    using(var bmp=v.Render(1200,800)) bmp.Save(a[2],System.Drawing.Imaging.ImageFormat.Png);
+                    return;
+                }
+                case "--snap-ui":
+                {
+                    // пересъёмка скриншотов окон приложения.
+                    Application.EnableVisualStyles();
+                    Application.SetCompatibleTextRenderingDefault(false);
+                    string dir=a[1];
+                    Action<Control,string> snap=delegate(Control c,string name){
+                        for(int i=0;i<20;i++){ Application.DoEvents(); System.Threading.Thread.Sleep(25); }   // дать дорисоваться GL
+                        using(var bmp=new Bitmap(c.Width,c.Height)){ c.DrawToBitmap(bmp,new Rectangle(0,0,c.Width,c.Height)); bmp.Save(Path.Combine(dir,name)); }
+                    };
+                    Func<Form,Form> off=delegate(Form f){ f.StartPosition=FormStartPosition.Manual; f.Location=new Point(-5000,-5000); f.ShowInTaskbar=false; return f; };
+                    // 3D: снимки после Shown, окно в обычном размере.
+                    var mf=off(new MainForm(new[]{Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Samples","Деталь.stl")}));
+                    mf.WindowState=FormWindowState.Normal; mf.Width=1500; mf.Height=900;
+                    mf.Shown+=delegate{
+                        mf.BeginInvoke(new Action(delegate{
+                            snap(mf,"ui_3d.png");
+                            var batch=off(new BatchForm(Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Samples"))));
+                            batch.Show(); snap(batch,"ui_batch.png"); batch.Close();
+                            var th=off(new ThumbsForm(Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Samples"))));
+                            th.Show(); for(int i=0;i<80;i++){ Application.DoEvents(); System.Threading.Thread.Sleep(50); } snap(th,"ui_thumbs.png"); th.Close();
+                            // «ревизия с заказчиком»: заказчик присылает ту же скобу с правками.
+                            var a1=Samples.Bracket();
+                            var b2=Samples.Bracket(); var es=b2.Layouts[0].Entities;
+                            es.RemoveAt(2);                                      // «стёр» поручень
+                            es[0].Transform(M2.Translate(0,0));                  // (вид тот же)
+                            ((LwPolyE)es[0]).V[3].P=new Pt(420,60);              // сдвинул вершину контура
+                            es.Add(new CircleE{C=new Pt(200,100),Rad=15,Layer="Контур",Handle="FFF1"});   // дорисовал новый элемент
+                            var res=Compare.Run(a1,b2,true,true,true,true,true);
+                            a1.FileName="Кронштейн_v1.dxf"; b2.FileName="Кронштейн_v2.dxf";
+                            var cf=off(new CompareForm(a1,b2,res){WindowState=FormWindowState.Normal,Width=1300,Height=760});
+                            cf.Show(); snap(cf,"ui_compare.png"); cf.Close();
+                            mf.Close();
+                        }));
+                    };
+                    Application.Run(mf);
+                    return;
+                }
+                case "--thumb":
+                {
+                    using(var bmp=ThumbsForm.Thumb(a[1],256)) bmp.Save(a[2],System.Drawing.Imaging.ImageFormat.Png);
+                    return;
+                }
+                case "--info":
+                {
+                    var d=Importers.Open(a[1]);
+                    var sb=new System.Text.StringBuilder();
+                    sb.AppendLine("Версия: "+d.Version+"; слоёв "+d.Layers.Count+"; блоков "+d.Blocks.Count+"; листов "+d.Layouts.Count);
+                    foreach(var lay in d.Layouts)
+                        sb.AppendLine("  "+lay.Name+": "+lay.Entities.Count+" объектов; "+string.Join(", ",lay.Entities.GroupBy(e=>e.Type).Select(g=>g.Key+"×"+g.Count())));
+                    if(d.Unsupported>0) sb.AppendLine("Не поддержано: "+string.Join(", ",d.UnsupportedTypes.Select(x=>x.Key+"×"+x.Value)));
+                    if(d.Is3D) sb.AppendLine("3D: "+d.Mesh.TriCount+" треугольников, частей "+d.Mesh.Parts.Count);
+                    var e0=d.Extents(0);
+                    sb.AppendLine("Габарит: "+e0.Width.ToString("0.###")+" × "+e0.Height.ToString("0.###"));
+                    File.WriteAllText(a[2],sb.ToString(),System.Text.Encoding.UTF8);
+                    return;
+                }
             }
-            g.Restore(st);
         }
     }
 }
