@@ -1,8 +1,6 @@
-using System.Windows.Forms;
-
 namespace CadView
 {
-    /// <summary>Одна команда G-кода: код и необязательное значение.</summary>
+    /// <summary>Пара DXF: групповой код и значение.</summary>
     public struct GP
     {
         public int C; public string V;

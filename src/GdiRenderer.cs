@@ -5,8 +5,8 @@ using System.Drawing.Drawing2D;
 using System.Linq;
 
 // ============================================================
-//  GDI+ 后端实现 —— 基于 Renderer。
-//  填充统一用 FillMode.Alternate（奇偶规则）。
+//  Вывод через GDI+ на основе Renderer.
+//  Все заливки — по правилу FillMode.Alternate (чёт-нечет).
 // ============================================================
 namespace CadView
 {
@@ -36,8 +36,8 @@ namespace CadView
             float[] dp = null;
             if (st.Dash != null && st.Dash.Length > 1)
             {
-                double total = st.Dash.Sum(d => Math.Abs(d)) * S;          // 虚线图案的屏幕像素长度
-                if (total > 4 && total < 4000) dp = MakeDash(st.Dash, w); // 过短或过长的图案退化为实线
+                double total = st.Dash.Sum(d => Math.Abs(d)) * S;          // длина шаблона штрихов в пикселях
+                if (total > 4 && total < 4000) dp = MakeDash(st.Dash, w); // слишком короткий или длинный шаблон — сплошная линия
             }
             long key = ((long)st.Color.ToArgb() << 20) ^ (long)(w * 100) ^ (dp == null ? 0 : ((long)dp.Length << 50) ^ (long)(dp[0]*1000) << 30);
             Pen p; if (pens.TryGetValue(key, out p)) return p;
@@ -45,7 +45,7 @@ namespace CadView
             if (dp != null) { try { p.DashPattern = dp; } catch {} }
             pens[key] = p; return p;
         }
-        // 连续的同类分段（线段/空格）自动合并；从第一个非负分段开始
+        // Соседние однотипные части (штрих/пробел) сливаются; начало — с первой неотрицательной
         float[] MakeDash(double[] d, float w)
         {
             var r = new List<double>(); int start = Array.FindIndex(d, x => x >= 0); if (start < 0) return null;
@@ -54,14 +54,14 @@ namespace CadView
             foreach (double v0 in r)
             {
                 bool pos = v0 >= 0; float len = (float)Math.Max(Math.Abs(v0) * S, 1.0) / w;
-                if (pos != isDash) { if (list.Count > 0) list[list.Count - 1] += len; } // 合并连续同类分段
+                if (pos != isDash) { if (list.Count > 0) list[list.Count - 1] += len; } // слить с соседней однотипной
                 else { list.Add(Math.Max(len, 0.1f)); isDash = !isDash; }
             }
             if (list.Count % 2 == 1) { if (list.Count == 1) return null; list[0] += list[list.Count - 1]; list.RemoveAt(list.Count - 1); }
             return list.ToArray();
         }
 
-        // 为避免 GDI+ 对"远离剪裁区、无限长/巨大"的线抛 OutOfMemoryException，先做手工剪裁
+        // GDI+ бросает OutOfMemoryException на огромных линиях далеко за областью отсечения — такие отсекаем сами
         public override void Polyline(IList<Pt> pts, bool closed, Style st)
         {
             int n = pts.Count; if (n == 0) return;
@@ -98,10 +98,10 @@ namespace CadView
         }
         SolidBrush Brush(Color c) { SolidBrush b; if (!brushes.TryGetValue(c.ToArgb(), out b)) { b = new SolidBrush(c); brushes[c.ToArgb()] = b; } return b; }
 
-        // Alternate 填充规则 = 奇偶规则：多环之间按奇偶自动打洞，与环的方向无关
+        // Правило Alternate (чёт-нечет): вложенные контуры дают отверстия при любом направлении обхода
         public override void Fill(List<List<Pt>> rings, Color c)
         {
-            using (var gp = new GraphicsPath(FillMode.Alternate))      // 奇偶规则
+            using (var gp = new GraphicsPath(FillMode.Alternate))      // чёт-нечет
             {
                 foreach (var r in rings) if (r.Count >= 3)
                     gp.AddPolygon(r.Select(p => { var q = Dev(p); return new PointF(Math.Max(safe.Left, Math.Min(safe.Right, q.X)), Math.Max(safe.Top, Math.Min(safe.Bottom, q.Y))); }).ToArray());
@@ -127,7 +127,7 @@ namespace CadView
                     G.MultiplyTransform(m);
                     G.DrawString(t.Text, TextGeom.GetFont(t.Font, t.Bold, t.Italic), Brush(t.Color), 0, -TextGeom.Ascent(t.Font, t.Bold, t.Italic), TextGeom.Fmt);
                 }
-                catch { /* 单个文本绘制失败不影响整张图纸 */ }
+                catch { /* сбой одного текста не мешает остальному чертежу */ }
                 finally { G.Restore(st); }
             }
         }
