@@ -139,7 +139,6 @@ namespace CadView
                     bg.InterpolationMode = Doc.IsRaster && Scale < 1 ? InterpolationMode.HighQualityBicubic : InterpolationMode.Bilinear;
                     var r = new GdiRenderer(bg, Scale, Cx, Cy, Width / 2.0, Height / 2.0, new RectangleF(0, 0, Width, Height))
                     { ShowLw = Opt.ShowLw, Background = Opt.Bg };
-                    var sw = System.Diagnostics.Stopwatch.StartNew();
                     Doc.RenderLayout(r, LayoutIndex, Opt, Highlight, null);
                     r.Dispose();
                 }
@@ -770,7 +769,6 @@ namespace CadView
 
         protected override void OnMouseDoubleClick(MouseEventArgs e)
         {
-            if (Mode3D && e.Button == MouseButtons.Middle) { ZoomExtents(); return; }
             if (e.Button == MouseButtons.Middle) { ZoomExtents(); return; }
             if (tool == Tool.Polyline || tool == Tool.MeasurePoly || tool == Tool.MeasureArea)
                 Finish();
@@ -1159,18 +1157,17 @@ namespace CadView
                 Func<string, double> num = x => double.Parse(x.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Float, inv);
                 Pt? pt = null;
                 Pt lastp = pts.Count > 0 ? pts[pts.Count - 1] : default(Pt);
-                Pt basePt = lastp;
                 if (s.StartsWith("@") && s.Contains("<"))
                 {
                     var e = s.Substring(1).Split('<');
                     double d = num(e[0]), a = num(e[1]) * Math.PI / 180;
-                    pt = new Pt(basePt.X + d * Math.Cos(a), basePt.Y + d * Math.Sin(a));
+                    pt = new Pt(lastp.X + d * Math.Cos(a), lastp.Y + d * Math.Sin(a));
                 }
                 else if (s.StartsWith("@"))
                 {
                     var e = s.Substring(1).Split(';', ' ');
                     if (e.Length < 2) e = s.Substring(1).Split(',');
-                    pt = new Pt(basePt.X + num(e[0]), basePt.Y + num(e[1]));
+                    pt = new Pt(lastp.X + num(e[0]), lastp.Y + num(e[1]));
                 }
                 else if (s.Contains(";") || (s.Count(ch => ch == ',') == 1 && !s.Contains(".") || (s.Count(ch => ch == ',') == 1 && s.Contains("."))))
                 {

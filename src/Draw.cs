@@ -87,7 +87,6 @@ namespace CadView
                 && Doc.LineTypes.TryGetValue(lt, out d) && d.Pattern.Length > 1)
             {
                 double k = Doc.LtScale * (e.LtScale > 0 ? e.LtScale : 1.0) * M.ScaleFactor;
-                if (InViewport) k *= 1.0;
                 st.Dash = d.Pattern.Select(x => x * k).ToArray();
             }
             return st;

@@ -128,11 +128,9 @@ namespace CadView
             // штриховка: отрисовка в сборщик → отрезки LINE
             var col = new CollectRenderer { PixelSize = Doc.Diag / 4000 };
             h.Draw(new DrawCtx { R = col, Doc = Doc, Opt = new RenderOptions(), IgnoreVis = true });
-            hatchN++;
             foreach (CollectRenderer.Item it in col.Items) if (it.Pts != null && it.Pts.Count >= 2) { Head("LINE", h); P(10, it.Pts[0]); P(11, it.Pts[it.Pts.Count - 1]); }
             foreach (List<Pt> pl in wc) WritePolyApprox(h, pl, true);
         }
-        private int hatchN;
 
         /// <summary>Записать выбранный лист: заголовок, таблицы (типы линий, слои, используемые стили),
         /// используемые блоки и объекты. Кодовая страница 1251.</summary>

@@ -655,7 +655,7 @@ public static class DxfReader {
                         double r = Next(), a0 = Next(), a1 = Next();
                         bool ccw = true; if (i < n && g[i].C == 73) ccw = G.ParseI(g[i++].V) != 0;
                         double a = a0 * Math.PI / 180, b = a1 * Math.PI / 180;
-                        if (!ccw) { double t = a; a = -t; b = -(b); }
+                        if (!ccw) { a = -a; b = -b; }
                         double sweep = ccw ? b - a : a - b;
                         while (sweep <= 0) sweep += 2 * Math.PI;
                         if (sweep > 2 * Math.PI + 1e-9) sweep = 2 * Math.PI;
@@ -671,7 +671,7 @@ public static class DxfReader {
                         bool ccw = true; if (i < n && g[i].C == 73) ccw = G.ParseI(g[i++].V) != 0;
                         double mjL = mj.Len2D, mnL = mjL * ratio, rot = Math.Atan2(mj.Y, mj.X);
                         double a = a0 * Math.PI / 180, b = a1 * Math.PI / 180;
-                        if (!ccw) { double t = a; a = -t; b = -(b); }
+                        if (!ccw) { a = -a; b = -b; }
                         double sweep = ccw ? b - a : a - b;
                         while (sweep <= 0) sweep += 2 * Math.PI;
                         int segs = Math.Max(16, G.Segments(mjL, sweep, mjL * 0.004));

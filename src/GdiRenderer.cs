@@ -117,7 +117,7 @@ namespace CadView
             PointF o = Dev(t.Frame.Apply(new Pt(0, 0))); double span = t.Text.Length * pixH * 1.2 + pixH * 2;
             if (o.X > clip.Right + span || o.X < clip.Left - span || o.Y > clip.Bottom + span || o.Y < clip.Top - span) return;
             if (pixH < 3.5)
-            { TextGeom.Box(t); Polyline(new[] { t.Frame.Apply(new Pt(0, t.Height * .4)), t.Frame.Apply(new Pt(TextGeom.Width(t.Text, t.Font, t.Bold, t.Italic, t.Height), t.Height * .4)) }, false, new Style { Color = Color.FromArgb(150, t.Color) }); return; }
+            { Polyline(new[] { t.Frame.Apply(new Pt(0, t.Height * .4)), t.Frame.Apply(new Pt(TextGeom.Width(t.Text, t.Font, t.Bold, t.Italic, t.Height), t.Height * .4)) }, false, new Style { Color = Color.FromArgb(150, t.Color) }); return; }
             double K = TextGeom.K(t); var F = t.Frame;
             using (var m = new Matrix((float)(S * F.A * K), (float)(-S * F.B * K), (float)(-S * F.C * K), (float)(S * F.D * K), (float)(S * (F.E - OX) + DX), (float)(DY - S * (F.F - OY))))
             {
@@ -131,7 +131,7 @@ namespace CadView
                 finally { G.Restore(st); }
             }
         }
-        public override void Image(Bitmap bmp, Pt o, Pt u, Pt v) { if (bmp == null) { base.Image(null, o, u, v); return; } var pu = Dev(v); var pv = Dev(u + (v - o)); var po = Dev(o); try { G.DrawImage(bmp, new[] { pu, pv, po }); } catch { } }
+        public override void Image(Bitmap bmp, Pt o, Pt u, Pt v) { if (bmp == null) { base.Image(null, o, u, v); return; } try { G.DrawImage(bmp, new[] { Dev(v), Dev(u + (v - o)), Dev(o) }); } catch { } }
         public override void PushClip(List<Pt> poly) { clips.Push(G.Save()); using (var gp = new GraphicsPath()) { gp.AddPolygon(poly.Select(Dev).ToArray()); G.SetClip(gp, CombineMode.Intersect); } }
         public override void PopClip() { if (clips.Count > 0) G.Restore(clips.Pop()); }
         public void Dispose()

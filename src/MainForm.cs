@@ -281,9 +281,8 @@ namespace CadView
             g = ribbon.AddGroup(p3, "Стили отображения");
             foreach (Style3D st in Enum.GetValues(typeof(Style3D)))
             {
-                Style3D ss = st;
                 Ribbon.Btn(g, st.ToString().Replace("_с_", " с\n").Replace('_', ' '), st == Style3D.Каркас ? "wire" : st == Style3D.Габариты ? "frame" : "3d",
-                    (s, e) => { if (V != null) { V.V3.Style = ss; V.Redraw(true); } });
+                    (s, e) => { if (V != null) { V.V3.Style = st; V.Redraw(true); } });
             }
             g = ribbon.AddGroup(p3, "Навигация");
             var views = Ribbon.Drop(g, "Заданный\nвид", "views");
@@ -298,13 +297,12 @@ namespace CadView
             g = ribbon.AddGroup(p3, "3D Сечение");
             bSection = Toggle(g, "Сечение", "section", on =>
             {
-                if (V != null) { V.V3.SectionAxis = on ? (V.V3.SectionAxis < 0 ? 0 : V.V3.SectionAxis) : -1; if (!on) V.V3.SectionAxis = -1; else V.V3.SectionAxis = sectionAxisIdx; V.Redraw(true); }
+                if (V != null) { V.V3.SectionAxis = on ? sectionAxisIdx : -1; V.Redraw(true); }
             });
             var drop = Ribbon.Drop(g, "Ось", "views");
             foreach (string a in new[] { "X", "Y", "Z" })
             {
-                string name = a;
-                drop.DropDownItems.Add("Плоскость ⟂ " + a, null, (s, e) => { sectionAxisIdx = "XYZ".IndexOf(name); if (V != null && bSection.Checked) { V.V3.SectionAxis = sectionAxisIdx; V.Redraw(true); } });
+                drop.DropDownItems.Add("Плоскость ⟂ " + a, null, (s, e) => { sectionAxisIdx = "XYZ".IndexOf(a); if (V != null && bSection.Checked) { V.V3.SectionAxis = sectionAxisIdx; V.Redraw(true); } });
             }
             Ribbon.Btn(g, "Обратная\nсторона", "rotate", (s, e) => { if (V != null) { V.V3.SectionFlip = !V.V3.SectionFlip; V.Redraw(true); } });
             sectionPos = new TrackBar { Minimum = 0, Maximum = 100, Value = 50, Width = 150, TickFrequency = 10, AutoSize = false, Height = 30, BackColor = Theme.RibbonBg };
@@ -770,11 +768,6 @@ namespace CadView
                 "Мышь: колесо — масштаб, средняя кнопка — панорама (двойной щелчок — весь чертёж), в 3D левая кнопка — вращение.\n" +
                 "Клавиши: Esc, Enter, Del, F3 привязка, F8 орто, Home, Ctrl+Z/Y, Ctrl+A, Ctrl+F поиск, Ctrl+C копировать изображение.",
                 "О программе", MessageBoxButtons.OK, MessageBoxIcon.Information);
-        }
-
-        protected override void OnFormClosing(FormClosingEventArgs e)
-        {
-            base.OnFormClosing(e);
         }
     }
 }

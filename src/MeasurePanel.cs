@@ -15,8 +15,7 @@ namespace CadView
             Dock = DockStyle.Fill, BorderStyle = BorderStyle.None,
             Font = new Font("Consolas", 9.5f), IntegralHeight = false, HorizontalScrollbar = true
         };
-        private EventHandler cleared;
-        public event EventHandler Cleared { add { cleared += value; } remove { cleared -= value; } }
+        public event EventHandler Cleared;
 
         public MeasurePanel()
         {
@@ -26,7 +25,7 @@ namespace CadView
                 if (log.Items.Count > 0)
                     Clipboard.SetText(string.Join(Environment.NewLine, log.Items.Cast<string>()));
             }) { DisplayStyle = ToolStripItemDisplayStyle.Text });
-            bar.Items.Add(new ToolStripButton("Очистить", null, delegate { log.Items.Clear(); if (cleared != null) cleared(this, EventArgs.Empty); }) { DisplayStyle = ToolStripItemDisplayStyle.Text });
+            bar.Items.Add(new ToolStripButton("Очистить", null, delegate { log.Items.Clear(); if (Cleared != null) Cleared(this, EventArgs.Empty); }) { DisplayStyle = ToolStripItemDisplayStyle.Text });
             Controls.Add(log);
             Controls.Add(bar);
         }

@@ -304,7 +304,7 @@ namespace CadView
                             case "B": case "B*": case "b": case "b*": Fill(path, gs); Stroke(path, gs, op.Name.StartsWith("b")); path = new List<List<Pt>>(); sub = null; break;
                             case "n": path = new List<List<Pt>>(); sub = null; break;
                             case "BT": tm = new[] { 1.0, 0, 0, 1, 0, 0 }; tlm = (double[])tm.Clone(); break;
-                            case "Tf": { string fn = ops.Count >= 2 ? ops[ops.Count - 2] as string : null; font0 = fn; font = num(0); break; }
+                            case "Tf": font0 = ops.Count >= 2 ? ops[ops.Count - 2] as string : null; font = num(0); break;
                             case "TL": leading = num(0); break;
                             case "Tc": tc = num(0); break;
                             case "Tw": num(0); break;
@@ -364,8 +364,7 @@ namespace CadView
                                                 System.Drawing.Bitmap bmp = null;
                                                 if (xo.Dict.Contains("/DCTDecode"))
                                                 { try { bmp = new System.Drawing.Bitmap(new MemoryStream(xo.Stream)); } catch { } }
-                                                var ie = new ImageE { Pos = p0, U = p1 - p0, V = p2 - p0, Size = new Pt(1, 1, 0), Bmp = bmp, Layer = "PDF_Изображения" };
-                                                Out.Add(ie);
+                                                Out.Add(new ImageE { Pos = p0, U = p1 - p0, V = p2 - p0, Size = new Pt(1, 1, 0), Bmp = bmp, Layer = "PDF_Изображения" });
                                             }
                                         }
                                     }

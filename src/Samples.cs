@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
 using System.Linq;
-using CadView;
 
 namespace CadView {
     // ——— Эталонный чертёж «Кронштейн» ———
@@ -24,7 +23,7 @@ namespace CadView {
             Func<Pt,Pt,LineE> ln = (p,q)=>new LineE{P1=p,P2=q,Layer="0",Color=0};
             // выносные линии (короткие)
             double st = h*0.6*Math.Sign((vertical? q1.X-a.X : q1.Y-a.Y)==0?1:(vertical? q1.X-a.X : q1.Y-a.Y));
-            blk.Entities.Add(ln(a, vertical? new Pt(q1.X+ (0*st) - Math.Sign(a.X-q1.X)*h*0.6, a.Y, 0) : new Pt(a.X, q1.Y + st*(off>0?1:1), 0)));
+            blk.Entities.Add(ln(a, vertical? new Pt(q1.X - Math.Sign(a.X-q1.X)*h*0.6, a.Y, 0) : new Pt(a.X, q1.Y + st, 0)));
             blk.Entities.Add(ln(b, vertical? new Pt(q2.X - Math.Sign(b.X-q2.X)*h*0.6, b.Y, 0) : new Pt(b.X, q2.Y + st, 0)));
             // размерная линия
             blk.Entities.Add(ln(q1, q2));
@@ -88,8 +87,6 @@ namespace CadView {
             oval.V.Add(new Vertex{ P=new Pt(230,60,0), Bulge=1 });
             oval.V.Add(new Vertex{ P=new Pt(230,140,0), Bulge=0 });
             oval.V.Add(new Vertex{ P=new Pt(170,140,0), Bulge=1 });
-            oval.V.Add(new Vertex{ P=new Pt(170,60,0), Bulge=0 });
-            oval.V.RemoveAt(4); // без дубля конечной точки
             b.Add(add(oval));
 
             // 4. Штриховка + контур ребра жёсткости

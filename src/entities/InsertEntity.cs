@@ -90,7 +90,7 @@ public class DimensionE : Entity {
     var b = c.Doc.GetBlock(Block);
     var col = c.ColorOf(this);
     if (b != null) { // блок геометрии размера, с накопленным преобразованием Extra
-      var cc = c.Child(c.M * Extra * M2.Translate(-b.Base.X, -b.Base.Y) * M2.Translate(b.Base.X, b.Base.Y), col, c.EffLayerName(this), c.LwOf(this), c.LtOf(this));
+      var cc = c.Child(c.M * Extra, col, c.EffLayerName(this), c.LwOf(this), c.LtOf(this));
       foreach (var e in b.Entities) e.Draw(cc);
       return;
     }
@@ -100,7 +100,7 @@ public class DimensionE : Entity {
     var m = string.IsNullOrEmpty(Text) || Text == "<>" ? Measurement.ToString("0.##") : Text.Replace("<>", Measurement.ToString("0.##"));
     c.R.Text(new TextRun { Text = G.DecodeText(m), Frame = t * M2.Translate(Mid.X, Mid.Y), Height = c.Doc.DimAsz * c.Doc.DimScale, Color = col });
   }
-  public override void Transform(M2 m) { Extra = m * Extra; Def = Def; }
+  public override void Transform(M2 m) { Extra = m * Extra; }
   public override string Geom() { return Block + ";" + R(Def) + ";" + R(Measurement) + ";" + Text; }
   public override void Write(DxfOut w) {
     var b = w.Doc.GetBlock(Block); if (b == null) return;

@@ -40,7 +40,7 @@ namespace CadView
             int n = V.Count;
             for (int i = 0; i < n - 1 + (Closed ? 1 : 0); i++)
             {
-                var v0 = V[i] as Vertex;
+                var v0 = V[i];
                 var v1 = V[(i + 1) % n];
                 G.BulgeArc(v0.P, v1.P, v0.Bulge, pix, pts);
             }
