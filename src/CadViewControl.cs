@@ -175,12 +175,12 @@ namespace CadView
             if (V3.Style == Style3D.Габариты && V3.BoundsBox != null)
             {
                 var bb = V3.BoundsBox;
-                var ctoks = new List<Pt>();
-                for (int i = 0; i < 8; i++) ctoks.Add(new Pt((i & 1) == 0 ? bb[0] : bb[3], (i & 2) == 0 ? bb[1] : bb[4], (i & 4) == 0 ? bb[2] : bb[5]));
+                var corners = new List<Pt>();
+                for (int i = 0; i < 8; i++) corners.Add(new Pt((i & 1) == 0 ? bb[0] : bb[3], (i & 2) == 0 ? bb[1] : bb[4], (i & 4) == 0 ? bb[2] : bb[5]));
                 using (var p = new Pen(Color.FromArgb(220, 30, 30), 1.5f) { DashPattern = new float[] { 4, 3 } })
                     foreach (var e in new[] { new[] { 0, 1 }, new[] { 0, 2 }, new[] { 0, 4 }, new[] { 1, 3 }, new[] { 1, 5 },
                     new[] { 2, 3 }, new[] { 2, 6 }, new[] { 3, 7 }, new[] { 4, 5 }, new[] { 4, 6 }, new[] { 5, 7 }, new[] { 6, 7 } })
-                        g.DrawLine(p, V3.Screen(ctoks[e[0]]), V3.Screen(ctoks[e[1]]));
+                        g.DrawLine(p, V3.Screen(corners[e[0]]), V3.Screen(corners[e[1]]));
                 Label(g, V3.Screen(new Pt((bb[0] + bb[3]) / 2, bb[1], bb[2])), "X: " + F(bb[3] - bb[0]));
                 Label(g, V3.Screen(new Pt(bb[3], (bb[1] + bb[4]) / 2, bb[2])), "Y: " + F(bb[4] - bb[1]));
                 Label(g, V3.Screen(new Pt(bb[3], bb[4], (bb[2] + bb[5]) / 2)), "Z: " + F(bb[5] - bb[2]));

@@ -33,15 +33,15 @@ namespace CadView
                 if (!string.IsNullOrEmpty(e.Handle) && !byHandle.ContainsKey(e.Handle))
                     byHandle[e.Handle] = e;
 
-            var rest = new HashSet<Entity>();
+            var matched = new HashSet<Entity>();
             var afterA = new List<Entity>();
             foreach (var e in ea)
             {
                 Entity m;
                 if (!string.IsNullOrEmpty(e.Handle) && byHandle.TryGetValue(e.Handle, out m)
-                    && m.Type == e.Type && !rest.Contains(m))
+                    && m.Type == e.Type && !matched.Contains(m))
                 {
-                    rest.Add(m);
+                    matched.Add(m);
                     if (key(e) == key(m) && props(e) == props(m)) r.Same++;
                     else { r.ChgA.Add(e); r.ChgB.Add(m); }
                 }
@@ -51,7 +51,7 @@ namespace CadView
             var mapB = new Dictionary<string, List<Entity>>();
             foreach (var e in eb)
             {
-                if (rest.Contains(e)) continue;
+                if (matched.Contains(e)) continue;
                 string k = key(e);
                 List<Entity> l;
                 if (!mapB.TryGetValue(k, out l)) mapB[k] = l = new List<Entity>();
@@ -64,13 +64,13 @@ namespace CadView
                 {
                     Entity m = l.FirstOrDefault(x => props(x) == props(e)) ?? l[0];
                     l.Remove(m);
-                    rest.Add(m);
+                    matched.Add(m);
                     if (props(m) == props(e)) r.Same++;
                     else { r.ChgA.Add(e); r.ChgB.Add(m); }
                 }
                 else r.DelA.Add(e);
             }
-            foreach (var e in eb) if (!rest.Contains(e)) r.AddB.Add(e);
+            foreach (var e in eb) if (!matched.Contains(e)) r.AddB.Add(e);
             return r;
         }
     }

@@ -81,10 +81,10 @@ namespace CadView
         }
 
         // обратное: экран + глубина → мир
-        public Pt Unproject(double sx, double syy, double depth)
+        public Pt Unproject(double scrX, double scrY, double depth)
         {
-            double x = (sx - W / 2.0 - PanX) / Zoom + cvx;
-            double y = -(syy - H / 2.0 - PanY) / Zoom + cvy;
+            double x = (scrX - W / 2.0 - PanX) / Zoom + cvx;
+            double y = -(scrY - H / 2.0 - PanY) / Zoom + cvy;
             double rx, ry, rz;
             // y = ry*sp + rz*cp ; d = rz*sp - ry*cp
             //  | sp cp | |ry|   |y|
@@ -114,15 +114,15 @@ namespace CadView
             }
             // предрасчёт вершин: экран x,y, глубина d, знак отсечения
             int tc = Mesh.TriCount;
-            float[] sx_ = new float[tc * 3], sy_ = new float[tc * 3], dd = new float[tc * 3], cl = new float[tc * 3];
+            float[] scrX = new float[tc * 3], scrY = new float[tc * 3], dd = new float[tc * 3], cl = new float[tc * 3];
             double cutPos = SectionAxis >= 0 ? bb[SectionAxis] + (bb[SectionAxis + 3] - bb[SectionAxis]) * SectionPos : 0;
             var V = Mesh.V;
             for (int i = 0; i < tc * 3; i++)
             {
                 var world = new Pt(V[i * 3], V[i * 3 + 1], V[i * 3 + 2]);
                 double x, y, d; ToView(world, out x, out y, out d);
-                sx_[i] = (float)(W / 2.0 + (x - cvx) * Zoom + PanX);
-                sy_[i] = (float)(H / 2.0 - (y - cvy) * Zoom + PanY);
+                scrX[i] = (float)(W / 2.0 + (x - cvx) * Zoom + PanX);
+                scrY[i] = (float)(H / 2.0 - (y - cvy) * Zoom + PanY);
                 dd[i] = (float)d;
                 if (SectionAxis >= 0)
                     cl[i] = (float)((SectionAxis == 0 ? world.X : (SectionAxis == 1 ? world.Y : world.Z)) - cutPos) * (SectionFlip ? -1 : 1);
@@ -150,7 +150,7 @@ namespace CadView
                 double spec = Math.Pow(Math.Max(0, (backFace ? -1 : 1) * vdepth), 24) * 0.25;
                 int r = Math.Min(255, (int)(baseCol.R * k + 255 * spec)), g = Math.Min(255, (int)(baseCol.G * k + 255 * spec)), b = Math.Min(255, (int)(baseCol.B * k + 255 * spec));
                 int col = unchecked((int)0xFF000000) | (r << 16) | (g << 8) | b;
-                RasterTri(sx_[i0], sy_[i0], dd[i0], cl[i0], sx_[i1], sy_[i1], dd[i1], cl[i1], sx_[i2], sy_[i2], dd[i2], cl[i2],
+                RasterTri(scrX[i0], scrY[i0], dd[i0], cl[i0], scrX[i1], scrY[i1], dd[i1], cl[i1], scrX[i2], scrY[i2], dd[i2], cl[i2],
                     solid ? col : 0, ti, solid);
             }
 
