@@ -17,8 +17,8 @@ namespace CadView
         private readonly StringBuilder sb = new StringBuilder();
         private readonly Dictionary<string, string> blockNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public readonly CadDoc Doc;
-        private static readonly Encoding cp = Encoding.GetEncoding(1251, new System.Text.EncoderReplacementFallback("?"),
-                                                                         new System.Text.DecoderReplacementFallback("?"));
+        private static readonly Encoding cp = Encoding.GetEncoding(1251, new EncoderReplacementFallback("?"),
+                                                                         new DecoderReplacementFallback("?"));
 
         public DxfOut(CadDoc d) { Doc = d; }
         public void Raw(int code, string v) { sb.Append(code.ToString().PadLeft(3)).Append("\r\n").Append(v).Append("\r\n"); }

@@ -223,7 +223,7 @@ public static class DxfReader {
             tmpLayouts.Add(new KeyValuePair<int, Layout>(order, lay));
             extra++;
         }
-        foreach (KeyValuePair<int, Layout> kv in tmpLayouts.OrderBy(delegate(KeyValuePair<int, Layout> x) { return x.Key; })) d.Layouts.Add(kv.Value);
+        foreach (KeyValuePair<int, Layout> kv in tmpLayouts.OrderBy(x => x.Key)) d.Layouts.Add(kv.Value);
 
         // viewport frozen layer handles -> names
         foreach (var ent in d.AllEntities().OfType<ViewportE>()) {
@@ -641,7 +641,7 @@ public static class DxfReader {
                     verts.Add(vx);
                 }
                 var tp = new LwPolyE { V = verts, Closed = true };
-                ring = tp.Points(EdgeTol(verts.Select(delegate(Vertex v0) { return v0.P; })));
+                ring = tp.Points(EdgeTol(verts.Select(v0 => v0.P)));
             } else {
                 Seek(93); int nEdges = G.ParseI(g[i++].V);
                 for (int E = 0; E < nEdges && i < n; E++) {

@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
 
 namespace CadView
 {
@@ -6,10 +9,10 @@ namespace CadView
     {
         public override string Type => "3DFACE";
 
-        [System.ComponentModel.Browsable(false)]
+        [Browsable(false)]
         public int Hidden { get; set; }
 
-        [System.ComponentModel.Browsable(false)]
+        [Browsable(false)]
         public Pt[] P { get; set; }
 
         public override void Draw(DrawCtx c)
@@ -28,7 +31,7 @@ namespace CadView
 
         public override void Transform(M2 m)
         {
-            P = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(P, m.Apply));
+            P = P.Select(m.Apply).ToArray();
         }
 
         protected override void DeepCopy()
@@ -36,15 +39,15 @@ namespace CadView
             P = (Pt[])P.Clone();
         }
 
-        public override System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<Pt, int>> Snaps()
+        public override IEnumerable<KeyValuePair<Pt, int>> Snaps()
         {
             foreach (var p in P)
-                yield return new System.Collections.Generic.KeyValuePair<Pt, int>(p, 0);
+                yield return new KeyValuePair<Pt, int>(p, 0);
         }
 
         public override string Geom()
         {
-            return string.Join(";", System.Linq.Enumerable.Select(P, R));
+            return string.Join(";", P.Select(R));
         }
 
         public override void Write(DxfOut w)
@@ -67,16 +70,16 @@ namespace CadView
     {
         public override string Type => "LEADER";
 
-        [System.ComponentModel.Browsable(false)]
-        public System.Collections.Generic.List<Pt> Pts { get; set; }
+        [Browsable(false)]
+        public List<Pt> Pts { get; set; }
 
-        [System.ComponentModel.Category("Выноска"), System.ComponentModel.DisplayName("Стрелка")]
+        [Category("Выноска"), DisplayName("Стрелка")]
         public bool Arrow { get; set; }
 
         public override void Draw(DrawCtx c)
         {
             if (c.Opt.HideDims || !c.Visible(this) || Pts.Count < 2) return;
-            var mp = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(Pts, c.M.Apply));
+            var mp = Pts.Select(c.M.Apply).ToList();
             var st = c.StyleOf(this, 0);
             c.R.Polyline(mp, false, st);
             if (Arrow)
@@ -84,42 +87,41 @@ namespace CadView
                 double asz = c.Doc.DimAsz * c.Doc.DimScale * c.M.ScaleFactor;
                 var d = (mp[1] - mp[0]).Norm(); var n = new Pt(-d.Y, d.X, 0);
                 var tip = mp[0]; var b = tip + d * asz;
-                c.R.Fill(new System.Collections.Generic.List<System.Collections.Generic.List<Pt>>
-                    { new System.Collections.Generic.List<Pt> { tip, b + n * (asz / 6), b - n * (asz / 6) } }, st.Color);
+                c.R.Fill(new List<List<Pt>>
+                    { new List<Pt> { tip, b + n * (asz / 6), b - n * (asz / 6) } }, st.Color);
             }
         }
 
         public override void Transform(M2 m)
         {
-            Pts = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(Pts, m.Apply));
+            Pts = Pts.Select(m.Apply).ToList();
         }
 
         protected override void DeepCopy()
         {
-            Pts = new System.Collections.Generic.List<Pt>(Pts);
+            Pts = new List<Pt>(Pts);
         }
 
-        public override System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<Pt, int>> Snaps()
+        public override IEnumerable<KeyValuePair<Pt, int>> Snaps()
         {
             foreach (var p in Pts)
-                yield return new System.Collections.Generic.KeyValuePair<Pt, int>(p, 0);
+                yield return new KeyValuePair<Pt, int>(p, 0);
         }
 
         public override string Geom()
         {
-            return string.Join(";", System.Linq.Enumerable.Select(Pts, R));
+            return string.Join(";", Pts.Select(R));
         }
 
         public override void Write(DxfOut w)
         {
-            var vs = System.Linq.Enumerable.ToList(
-                System.Linq.Enumerable.Select(Pts, p => new Vertex { P = p }));
+            var vs = Pts.Select(p => new Vertex { P = p }).ToList();
             w.WritePoly(this, vs, false, false, 0, 0);
         }
 
         public LeaderE()
         {
-            Pts = new System.Collections.Generic.List<Pt>();
+            Pts = new List<Pt>();
             Arrow = true;
         }
     }
@@ -128,13 +130,13 @@ namespace CadView
     {
         public override string Type => IsXLine ? "XLINE" : "RAY";
 
-        [System.ComponentModel.DisplayName("Базовая точка"), System.ComponentModel.Category("Геометрия")]
+        [DisplayName("Базовая точка"), Category("Геометрия")]
         public Pt Base { get; set; }
 
-        [System.ComponentModel.DisplayName("Направление"), System.ComponentModel.Category("Геометрия")]
+        [DisplayName("Направление"), Category("Геометрия")]
         public Pt Dir { get; set; }
 
-        [System.ComponentModel.Browsable(false)]
+        [Browsable(false)]
         public bool IsXLine;
 
         public override void Draw(DrawCtx c)
@@ -172,25 +174,25 @@ namespace CadView
     {
         public override string Type => "IMAGE";
 
-        [System.ComponentModel.DisplayName("Файл"), System.ComponentModel.Category("Изображение")]
+        [DisplayName("Файл"), Category("Изображение")]
         public string Path { get; set; }
 
-        [System.ComponentModel.DisplayName("Точка вставки"), System.ComponentModel.Category("Изображение")]
+        [DisplayName("Точка вставки"), Category("Изображение")]
         public Pt Pos { get; set; }
 
-        [System.ComponentModel.Browsable(false)]
+        [Browsable(false)]
         public Pt U { get; set; }
 
-        [System.ComponentModel.Browsable(false)]
+        [Browsable(false)]
         public Pt V { get; set; }
 
-        [System.ComponentModel.DisplayName("Размер, пикс."), System.ComponentModel.Category("Изображение")]
+        [DisplayName("Размер, пикс."), Category("Изображение")]
         public Pt Size { get; set; }     // (ширина, высота) в пикселях
 
-        [System.ComponentModel.Browsable(false)]
+        [Browsable(false)]
         public string DefHandle { get; set; }
 
-        [System.ComponentModel.Browsable(false)]
+        [Browsable(false)]
         public System.Drawing.Bitmap Bmp;
 
         private bool tried;
@@ -204,7 +206,7 @@ namespace CadView
                 p = Path = d.ImageDefs[DefHandle];
             if (string.IsNullOrEmpty(p)) return null;
 
-            var cands = new System.Collections.Generic.List<string> { p };
+            var cands = new List<string> { p };
             if (!string.IsNullOrEmpty(d.FileName))
             {
                 cands.Add(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(d.FileName), p));
@@ -237,9 +239,9 @@ namespace CadView
             V = m.ApplyVec(V);
         }
 
-        public override System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<Pt, int>> Snaps()
+        public override IEnumerable<KeyValuePair<Pt, int>> Snaps()
         {
-            yield return new System.Collections.Generic.KeyValuePair<Pt, int>(Pos, 3);
+            yield return new KeyValuePair<Pt, int>(Pos, 3);
         }
 
         public override string Geom()
@@ -251,7 +253,7 @@ namespace CadView
         {
             // DXF-IMAGE нужен imagedef; упрощённо экспортируем рамку изображения
             var p0 = Pos; var p1 = Pos + U * Size.X; var p2 = Pos + V * Size.Y;
-            w.WritePolyApprox(this, new System.Collections.Generic.List<Pt> { p0, p1, p1 + (p2 - p0), p2 }, true);
+            w.WritePolyApprox(this, new List<Pt> { p0, p1, p1 + (p2 - p0), p2 }, true);
         }
     }
 
@@ -259,42 +261,42 @@ namespace CadView
     {
         public override string Type => "VIEWPORT";
 
-        [System.ComponentModel.Browsable(false)]
-        public System.Collections.Generic.HashSet<string> FrozenLayers = new System.Collections.Generic.HashSet<string>();
+        [Browsable(false)]
+        public HashSet<string> FrozenLayers = new HashSet<string>();
 
-        [System.ComponentModel.DisplayName("Центр"), System.ComponentModel.Category("Видовой экран")]
+        [DisplayName("Центр"), Category("Видовой экран")]
         public Pt Center { get; set; }
 
-        [System.ComponentModel.DisplayName("Ширина"), System.ComponentModel.Category("Видовой экран")]
+        [DisplayName("Ширина"), Category("Видовой экран")]
         public double W { get; set; }
 
-        [System.ComponentModel.DisplayName("Высота"), System.ComponentModel.Category("Видовой экран")]
+        [DisplayName("Высота"), Category("Видовой экран")]
         public double H { get; set; }
 
-        [System.ComponentModel.DisplayName("Центр вида"), System.ComponentModel.Category("Видовой экран")]
+        [DisplayName("Центр вида"), Category("Видовой экран")]
         public Pt ViewCenter { get; set; }
 
-        [System.ComponentModel.DisplayName("Высота вида"), System.ComponentModel.Category("Видовой экран")]
+        [DisplayName("Высота вида"), Category("Видовой экран")]
         public double ViewHeight { get; set; }
 
-        [System.ComponentModel.DisplayName("Поворот вида"), System.ComponentModel.Category("Видовой экран")]
+        [DisplayName("Поворот вида"), Category("Видовой экран")]
         public double Twist { get; set; }
 
-        [System.ComponentModel.Browsable(false)]
+        [Browsable(false)]
         public bool Off { get; set; }
 
-        [System.ComponentModel.DisplayName("Номер"), System.ComponentModel.Category("Видовой экран")]
+        [DisplayName("Номер"), Category("Видовой экран")]
         public int Id { get; set; }
 
         public override void Draw(DrawCtx c)
         {
             if (Id == 1 || c.InViewport || Off || W <= 0 || H <= 0) return;
-            var outline = new System.Collections.Generic.List<Pt>
+            var outline = new List<Pt>
             {
                 new Pt(Center.X - W / 2, Center.Y - H / 2, 0), new Pt(Center.X + W / 2, Center.Y - H / 2, 0),
                 new Pt(Center.X + W / 2, Center.Y + H / 2, 0), new Pt(Center.X - W / 2, Center.Y + H / 2, 0)
             };
-            var mo = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(outline, c.M.Apply));
+            var mo = outline.Select(c.M.Apply).ToList();
             if (c.Visible(this)) c.R.Polyline(mo, true, c.StyleOf(this, 0));
 
             if (ViewHeight <= 0 || c.Doc.Layouts.Count == 0) return;

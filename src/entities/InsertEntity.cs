@@ -56,7 +56,7 @@ public class InsertE : Entity {
   }
   protected override void DeepCopy() { Attribs = Attribs.Select(a => (AttribE)a.Clone()).ToList(); }
 
-  public override IEnumerable<System.Collections.Generic.KeyValuePair<Pt, int>> Snaps() { yield return new System.Collections.Generic.KeyValuePair<Pt, int>(Pos, 3); }
+  public override IEnumerable<KeyValuePair<Pt, int>> Snaps() { yield return new KeyValuePair<Pt, int>(Pos, 3); }
 
   public override string Geom() { return Name + ";" + R(Pos) + ";" + R(Sx) + ";" + R(Sy) + ";" + R(Rotation) + ";" + string.Join(",", Attribs.Select(a => a.Value)); }
   public override void Write(DxfOut w) {
@@ -192,7 +192,7 @@ public class SolidE : Entity {
   public override void NormalizeOcs() { if (NegZ) { P = P.Select(p => new Pt(-p.X, p.Y, 0)).ToArray(); Extrusion = new Pt(0, 0, 1); } }
   protected override void DeepCopy() { P = (Pt[])P.Clone(); }
 
-  public override IEnumerable<System.Collections.Generic.KeyValuePair<Pt, int>> Snaps() { foreach (var p in P) yield return new System.Collections.Generic.KeyValuePair<Pt, int>(p, 0); }
+  public override IEnumerable<KeyValuePair<Pt, int>> Snaps() { foreach (var p in P) yield return new KeyValuePair<Pt, int>(p, 0); }
 
   public override string Geom() { return string.Join(";", P.Select(R)); }
   public override void Write(DxfOut w) {
