@@ -36,7 +36,7 @@ public class Mesh3D {
     }
 
     public void Tri(Pt a, Pt b, Pt c) {
-        if (Parts.Count == 0) Begin("Модель", Color.FromArgb(70, 120, 210));
+        if (Parts.Count == 0) Begin("Модель", Palette[0]);
         V.Add((float)a.X); V.Add((float)a.Y); V.Add((float)a.Z);
         V.Add((float)b.X); V.Add((float)b.Y); V.Add((float)b.Z);
         V.Add((float)c.X); V.Add((float)c.Y); V.Add((float)c.Z);

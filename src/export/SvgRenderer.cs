@@ -57,7 +57,7 @@ namespace CadView
             double a = k * f.A * fk, b = -k * f.B * fk, cc = -k * f.C * fk, d = k * f.D * fk;
             double tx = k * f.E + ox, ty = ph - (k * f.F + oy);
             sb.AppendFormat(inv, "<text transform=\"matrix({0:0.######} {1:0.######} {2:0.######} {3:0.######} {4:0.###} {5:0.###})\" font-family=\"{6}\" font-size=\"{7}\" fill=\"{8}\"{9}{10} xml:space=\"preserve\">{11}</text>\n",
-                a, b, cc, d, tx, ty, WebUtility.HtmlEncode(t.Font), 100f, Hex(t.Color), t.Bold ? " font-weight=\"bold\"" : "", t.Italic ? " font-style=\"italic\"" : "", WebUtility.HtmlEncode(t.Text));
+                a, b, cc, d, tx, ty, WebUtility.HtmlEncode(t.Font), TextGeom.E, Hex(t.Color), t.Bold ? " font-weight=\"bold\"" : "", t.Italic ? " font-style=\"italic\"" : "", WebUtility.HtmlEncode(t.Text));
         }
 
         public override void Image(Bitmap bmp, Pt o, Pt u, Pt v)
