@@ -89,13 +89,13 @@ namespace CadView
                 var b2 = new Button { Text = "Обзор…", Left = 528, Top = 46, Width = 85 };
                 b1.Click += delegate
                 {
-                    OpenFileDialog d = new OpenFileDialog { Filter = "DXF/DWG|*.dxf;*.dwg|Все|*.*" };
-                    using (d) { if (d.ShowDialog(f) == DialogResult.OK) t1.Text = d.FileName; }
+                    using (var d = new OpenFileDialog { Filter = "DXF/DWG|*.dxf;*.dwg|Все|*.*" })
+                        if (d.ShowDialog(f) == DialogResult.OK) t1.Text = d.FileName;
                 };
                 b2.Click += delegate
                 {
-                    OpenFileDialog d = new OpenFileDialog { Filter = "DXF/DWG|*.dxf;*.dwg|Все|*.*" };
-                    using (d) { if (d.ShowDialog(f) == DialogResult.OK) t2.Text = d.FileName; }
+                    using (var d = new OpenFileDialog { Filter = "DXF/DWG|*.dxf;*.dwg|Все|*.*" })
+                        if (d.ShowDialog(f) == DialogResult.OK) t2.Text = d.FileName;
                 };
                 var gb = new GroupBox { Text = "Сравнивать", Left = 12, Top = 84, Width = 300, Height = 160 };
                 string[] names = { "Слой", "Цвет", "Тип линии", "Толщина линии", "Геометрические данные" };

@@ -162,15 +162,14 @@ namespace CadView
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                     g.DrawImage(big, 0, 0, s, s);
                 }
-                string file = f;
                 try
                 {
                     BeginInvoke(new Action(() =>
                     {
                         if (gen != generation) return;
-                        images.Images.Add(file, small);
+                        images.Images.Add(f, small);
                         foreach (ListViewItem it in view.Items)
-                            if ((string)it.Tag == file) { it.ImageKey = file; break; }
+                            if ((string)it.Tag == f) { it.ImageKey = f; break; }
                     }));
                 }
                 catch { return; }

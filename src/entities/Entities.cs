@@ -171,7 +171,7 @@ namespace CadView
         public override string Geom() { return Value + ";" + R(Pos) + ";" + R(Height) + ";" + R(Rotation); }
         public override void Write(DxfOut w)
         {
-            w.Head(Type == "ATTRIB" ? "ATTRIB" : Type == "ATTDEF" ? "ATTDEF" : "TEXT", this);
+            w.Head(Type, this);
             WriteBody(w);
             if (VAlign != 0) w.I(73, VAlign);
         }
