@@ -53,6 +53,7 @@ namespace CadView
                 Bitmap bmp = new Bitmap(14, 14);
                 using (Graphics gg = Graphics.FromImage(bmp))
                     using (SolidBrush brush = new SolidBrush(c)) gg.FillRectangle(brush, 1, 1, 12, 12);
+                Disposed += delegate { bmp.Dispose(); };
                 status.Items.Add(new ToolStripStatusLabel(t + ": " + n, bmp) { Margin = new Padding(8, 2, 8, 2) });
             };
             lbl(CDel, "Удалённые", r.DelA.Count);

@@ -173,7 +173,7 @@ namespace CadView
                     using (Pen p = P(Ink, 2.2f)) g.DrawArc(p, 4, 6, 24, 24, 180, 180);
                     break;
                 case "text":
-                    using (Font f = new Font("Times New Roman", 24, FontStyle.Bold, GraphicsUnit.Pixel)) g.DrawString("A", f, new SolidBrush(Ink), 5, 1);
+                    using (Font f = new Font("Times New Roman", 24, FontStyle.Bold, GraphicsUnit.Pixel)) using (SolidBrush b = new SolidBrush(Ink)) g.DrawString("A", f, b, 5, 1);
                     break;
                 case "dim":
                     using (Pen p = new Pen(Ink, 1.3f))
@@ -184,7 +184,7 @@ namespace CadView
                         g.DrawLine(p, 3, 22, 7, 18);
                         g.DrawLine(p, 25, 22, 29, 18);
                     }
-                    using (Font f = new Font("Arial", 8, GraphicsUnit.Pixel)) g.DrawString("5.0", f, new SolidBrush(Bl), 9, 9);
+                    using (Font f = new Font("Arial", 8, GraphicsUnit.Pixel)) using (SolidBrush b = new SolidBrush(Bl)) g.DrawString("5.0", f, b, 9, 9);
                     break;
                 case "wall":
                     using (Pen p = new Pen(Color.Black, 5f) { LineJoin = LineJoin.Miter, StartCap = LineCap.Square, EndCap = LineCap.Square })
@@ -329,7 +329,7 @@ namespace CadView
                         for (int i = 0; i < 3; i++) g.DrawLine(p, 12, 10 + i * 7, 26, 10 + i * 7);
                     break;
                 case "header":
-                    using (Font f = new Font("Arial", 9, FontStyle.Bold, GraphicsUnit.Pixel)) g.DrawString("ПЛАН", f, new SolidBrush(Ink), 3, 6);
+                    using (Font f = new Font("Arial", 9, FontStyle.Bold, GraphicsUnit.Pixel)) using (SolidBrush b = new SolidBrush(Ink)) g.DrawString("ПЛАН", f, b, 3, 6);
                     using (Pen p = new Pen(Ink, 1.5f)) { g.DrawLine(p, 6, 20, 26, 20); g.DrawLine(p, 9, 25, 23, 25); }
                     break;
                 case "group":
@@ -356,8 +356,8 @@ namespace CadView
                 case "front":
                 case "back":
                     using (SolidBrush b = new SolidBrush(Color.FromArgb(180, 190, 200))) g.FillRectangle(b, 4, 4, 16, 16);
-                    using (SolidBrush b = new SolidBrush(key == "front" ? Bl : Color.FromArgb(220, 225, 230))) g.FillRectangle(b, 12, 12, 16, 16);
                     if (key == "back") using (SolidBrush b = new SolidBrush(Bl)) g.FillRectangle(b, 4, 4, 16, 16);
+                    using (SolidBrush b = new SolidBrush(key == "front" ? Bl : Color.FromArgb(220, 225, 230))) g.FillRectangle(b, 12, 12, 16, 16);
                     break;
                 case "template":
                     using (SolidBrush b = new SolidBrush(Color.FromArgb(255, 240, 200))) g.FillRectangle(b, 4, 4, 24, 24);
@@ -471,7 +471,7 @@ namespace CadView
                     using (Pen p = P(Rd, 2f)) { g.DrawEllipse(p, 8, 8, 16, 16); g.DrawLine(p, 16, 2, 16, 30); g.DrawLine(p, 2, 16, 30, 16); }
                     break;
                 case "findtext":
-                    using (Font f = new Font("Times New Roman", 18, FontStyle.Bold, GraphicsUnit.Pixel)) g.DrawString("A", f, new SolidBrush(Ink), 2, 2);
+                    using (Font f = new Font("Times New Roman", 18, FontStyle.Bold, GraphicsUnit.Pixel)) using (SolidBrush b = new SolidBrush(Ink)) g.DrawString("A", f, b, 2, 2);
                     using (Pen p = P(Bl, 2.5f)) { g.DrawEllipse(p, 13, 11, 12, 12); g.DrawLine(p, 23, 21, 30, 29); }
                     break;
                 case "compare":
@@ -529,7 +529,7 @@ namespace CadView
                     using (Pen p = new Pen(Rd, 2f)) g.DrawRectangle(p, 4, 7, 24, 18);
                     break;
                 case "marktext":
-                    using (Font f = new Font("Arial", 18, FontStyle.Bold, GraphicsUnit.Pixel)) g.DrawString("T", f, new SolidBrush(Rd), 7, 4);
+                    using (Font f = new Font("Arial", 18, FontStyle.Bold, GraphicsUnit.Pixel)) using (SolidBrush b = new SolidBrush(Rd)) g.DrawString("T", f, b, 7, 4);
                     break;
                 case "freehand":
                     using (Pen p = P(Rd, 2f)) g.DrawBezier(p, 3, 24, 10, 2, 18, 30, 29, 8);

@@ -619,7 +619,7 @@ namespace CadView
                             using (var d = new SaveFileDialog { Filter = "PNG|*.png", FileName = "Фрагмент.png" })
                             {
                                 if (d.ShowDialog(this) == DialogResult.OK)
-                                    using (var bmp = Exporter.RenderBitmap(v.Doc, v.LayoutIndex, 2400, (int)(2400.0 * b.Height / Math.Max(b.Width, 1e-9)), new ExportOptions { Bg = v.Opt.Bg }, b))
+                                    using (var bmp = Exporter.RenderBitmap(v.Doc, v.LayoutIndex, 2400, (int)Math.Min(8000, Math.Max(16.0, 2400.0 * b.Height / Math.Max(b.Width, 1e-9))), new ExportOptions { Bg = v.Opt.Bg }, b))
                                         bmp.Save(d.FileName, System.Drawing.Imaging.ImageFormat.Png);
                             }
                         } },
@@ -672,6 +672,7 @@ namespace CadView
                 IntPtr copy = CopyEnhMetaFile(href, IntPtr.Zero);
                 DeleteEnhMetaFile(href);
                 if (OpenClipboard(this.Handle)) { EmptyClipboard(); SetClipboardData(14 /*CF_ENHMETAFILE*/, copy); CloseClipboard(); }
+                else DeleteEnhMetaFile(copy);
             }
             stHint.Text = "Чертёж скопирован в буфер обмена как EMF (вставляется в Word векторно).";
         }
