@@ -29,12 +29,12 @@ public static class DxfReader {
         string ver = ""; string cp = "";
         int iv = s.IndexOf("$ACADVER", StringComparison.Ordinal);
         if (iv >= 0) {
-            var lines = s.Substring(iv, Math.Min(200, s.Length - iv)).Split('\n');
+            var lines = s.Substring(iv, Math.Min(200, s.Length - iv)).Split('\n', '\0');
             if (lines.Length > 2) ver = lines[2].Trim();
         }
         int ic = s.IndexOf("$DWGCODEPAGE", StringComparison.Ordinal);
         if (ic >= 0) {
-            var lines = s.Substring(ic, Math.Min(200, s.Length - ic)).Split('\n');
+            var lines = s.Substring(ic, Math.Min(200, s.Length - ic)).Split('\n', '\0');
             if (lines.Length > 2) cp = lines[2].Trim();
         }
         if (string.CompareOrdinal(ver, "AC1021") >= 0) return new UTF8Encoding(false);
@@ -72,7 +72,7 @@ public static class DxfReader {
         var pairs = new List<GP>();
         int i = 22;
         bool ext = b.Length > 24 && b[22] == 0 && b[23] == 0;
-        Encoding ansi = Encoding.GetEncoding(1251);
+        Encoding ansi = DetectEncoding(b);
         while (i < b.Length) {
             int code;
             if (ext) { code = BitConverter.ToInt16(b, i); i += 2; }

@@ -25,7 +25,7 @@ namespace CadView
         public override bool Visible(BBox b) { if (!b.Valid) return true; double L=(b.MinX-OX)*S+DX,R=(b.MaxX-OX)*S+DX,T=DY-(b.MaxY-OY)*S,Bm=DY-(b.MinY-OY)*S;
             return R>=clip.Left-2 && L<=clip.Right+2 && Bm>=clip.Top-2 && T<=clip.Bottom+2; }
 
-        readonly Dictionary<long, Pen> pens = new Dictionary<long, Pen>();
+        readonly Dictionary<string, Pen> pens = new Dictionary<string, Pen>();
         readonly Dictionary<int, SolidBrush> brushes = new Dictionary<int, SolidBrush>();
 
         Pen GetPen(Style st)
@@ -39,7 +39,7 @@ namespace CadView
                 double total = st.Dash.Sum(d => Math.Abs(d)) * S;          // длина шаблона штрихов в пикселях
                 if (total > 4 && total < 4000) dp = MakeDash(st.Dash, w); // слишком короткий или длинный шаблон — сплошная линия
             }
-            long key = ((long)st.Color.ToArgb() << 20) ^ (long)(w * 100) ^ (dp == null ? 0 : ((long)dp.Length << 50) ^ (long)(dp[0]*1000) << 30);
+            string key = st.Color.ToArgb() + " " + w + " " + (dp == null ? "" : string.Join(" ", dp));
             Pen p; if (pens.TryGetValue(key, out p)) return p;
             p = new Pen(st.Color, w) { LineJoin = LineJoin.Round }; if (w > 2.5f) { p.StartCap = LineCap.Round; p.EndCap = LineCap.Round; }
             if (dp != null) { try { p.DashPattern = dp; } catch {} }

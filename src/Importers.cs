@@ -133,7 +133,7 @@ namespace CadView
                 foreach (var e in g)
                 {
                     var faces = e is Face3DE ? new List<Pt[]> { ((Face3DE)e).P }
-                        : ((MeshE)e).Faces.Select(f => f.Where(i => i != 0).Select(i => ((MeshE)e).Pts[Math.Abs(i) - 1]).ToArray()).ToList();
+                        : ((MeshE)e).Faces.Select(f => f.Where(i => i != 0).Select(i => Math.Abs(i) - 1).Where(i => i < ((MeshE)e).Pts.Count).Select(i => ((MeshE)e).Pts[i]).ToArray()).ToList();
                     foreach (var f in faces)
                         for (int i = 2; i < f.Length; i++)
                             if (Pt.Dist3(f[i], f[i - 1]) > 1e-12) m.Tri(f[0], f[i - 1], f[i]);

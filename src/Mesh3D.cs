@@ -134,7 +134,7 @@ public class Mesh3D {
     /// <summary>Площадь плоской грани, в которую входит треугольник t0.</summary>
     public double FaceArea(int t0, out int tris) {
         tris = 0;
-        if (weld == null) return TriArea(t0);
+        if (weld == null) { tris = 1; return TriArea(t0); }
         float nx = N[t0 * 3], ny = N[t0 * 3 + 1], nz = N[t0 * 3 + 2];
         Pt p0 = Vtx(t0, 0);
         double plane = nx * p0.X + ny * p0.Y + nz * p0.Z;

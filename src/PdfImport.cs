@@ -330,9 +330,9 @@ namespace CadView
                                         double h = Math.Sqrt(res[2] * res[2] + res[3] * res[3]) * 0.72;
                                         double ang = Math.Atan2(res[1], res[0]) * 180 / Math.PI;
                                         if (h > 1e-6) Out.Add(new TextE { Value = txt, Pos = pos, Height = h, Rotation = ang, Layer = LayerFor(gs.Fill), Color = 256 });
-                                        double adv = TextGeom.Width(txt, "Arial", false, false, font * 0.72) + txt.Length * tc;
-                                        tm = Mul(new[] { 1.0, 0, 0, 1, adv * tz, 0 }, tm);
                                     }
+                                    double adv = TextGeom.Width(txt, "Arial", false, false, font * 0.72) + txt.Length * tc;
+                                    tm = Mul(new[] { 1.0, 0, 0, 1, adv * tz, 0 }, tm);
                                     break;
                                 }
                             case "Do":

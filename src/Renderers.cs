@@ -43,7 +43,7 @@ namespace CadView
             if (n == 1) { Best = Math.Min(Best, Pt.Dist(P, pts[0])); return; }
             for (int i = 1; i < n; i++)
                 Best = Math.Min(Best, G.DistSeg(P, pts[i - 1], pts[i]) - st.Width / 2);
-            if (closed && n > 2) Best = Math.Min(Best, G.DistSeg(P, pts[n - 1], pts[0]));
+            if (closed && n > 2) Best = Math.Min(Best, G.DistSeg(P, pts[n - 1], pts[0]) - st.Width / 2);
         }
         public override void Fill(List<List<Pt>> rings, Color c)
         {

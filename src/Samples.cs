@@ -172,6 +172,8 @@ namespace CadView {
                     var q1=new Pt(ir*Math.Cos(a1),ir*Math.Sin(a1),0); var q2=new Pt(ir*Math.Cos(a2),ir*Math.Sin(a2),0);
                     // боковая грань от z=h до z=I
                     quad(new Pt(p1.X,p1.Y,h),new Pt(p2.X,p2.Y,h),new Pt(p2.X,p2.Y,I),new Pt(p1.X,p1.Y,I));
+                    // внутренняя стенка r=ir от z=h до z=I
+                    quad(new Pt(q2.X,q2.Y,h),new Pt(q1.X,q1.Y,h),new Pt(q1.X,q1.Y,I),new Pt(q2.X,q2.Y,I));
                     // верхняя грань z=I
                     quad(new Pt(q1.X,q1.Y,I),new Pt(p1.X,p1.Y,I),new Pt(p2.X,p2.Y,I),new Pt(q2.X,q2.Y,I));
                 }

@@ -160,7 +160,7 @@ namespace CadView
                 using (var g = Graphics.FromImage(small))
                 {
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                    g.DrawImage(big, 0, 0, s, s);
+                    lock (big) g.DrawImage(big, 0, 0, s, s);
                 }
                 try
                 {

@@ -13,10 +13,11 @@ namespace CadView
     {
         List<Pt> cache;
         double cachePix;
+        int degree;
 
         public SplineE() { Ctrl = new List<Pt>(); Knots = new List<double>(); Weights = new List<double>(); Fit = new List<Pt>(); Degree = 3; }
         public override string Type { get { return "SPLINE"; } }
-        [Category("Геометрия"), DisplayName("Степень")] public int Degree { get; set; }
+        [Category("Геометрия"), DisplayName("Степень")] public int Degree { get { return degree; } set { degree = value; cache = null; } }
         [Category("Геометрия"), DisplayName("Управляющих точек")] public int CtrlCount { get { return Ctrl.Count; } }
         [Browsable(false)] public List<Pt> Ctrl { get; set; }
         [Browsable(false)] public List<double> Knots { get; set; }

@@ -196,7 +196,7 @@ public class SolidE : Entity {
 
   public override string Geom() { return string.Join(";", P.Select(R)); }
   public override void Write(DxfOut w) {
-    w.Head("SOLID", this); w.P(10, P[0]); w.P(11, P[1]); w.P(12, P[2]); w.P(13, P[3]); w.Ext(this);
+    w.Head(Type, this); w.P(10, P[0]); w.P(11, P[1]); w.P(12, P[2]); w.P(13, P[3]); w.Ext(this);
   }
 }
 }

@@ -65,6 +65,7 @@ namespace CadView
             {
                 v.P = m.Apply(v.P);
                 if (m.Mirrored) v.Bulge = -v.Bulge; // зеркалирование инвертирует направление дуги
+                v.W0 *= m.ScaleFactor; v.W1 *= m.ScaleFactor;
             }
             ConstWidth *= m.ScaleFactor;
         }
@@ -73,6 +74,7 @@ namespace CadView
             if (NegZ && !Is3D)
             {
                 foreach (var v in V) { v.P = new Pt(-v.P.X, v.P.Y, 0); v.Bulge = -v.Bulge; }
+                Elevation = -Elevation;
                 Extrusion = new Pt(0, 0, 1);
             }
         }

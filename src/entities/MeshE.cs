@@ -41,7 +41,7 @@ namespace CadView
         {
             foreach (int[] f in Faces)
             {
-                List<Pt> ps = f.Where(i => i != 0).Select(i => Pts[Math.Abs(i) - 1]).ToList();
+                List<Pt> ps = f.Where(i => i != 0).Select(i => Math.Abs(i) - 1).Where(i => i < Pts.Count).Select(i => Pts[i]).ToList();
                 if (ps.Count < 3) continue;
                 w.Head("3DFACE", this);
                 w.P(10, ps[0]); w.P(11, ps[1]); w.P(12, ps[2]); w.P(13, ps.Count > 3 ? ps[3] : ps[2]);

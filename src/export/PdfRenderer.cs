@@ -51,10 +51,11 @@ namespace CadView
                 c.Append(X(pts[0])).Append(" m ").Append(X(pts[0])).Append(" l S\n");
                 return;
             }
+            if (st.Width > 0) c.Append("1 J 1 j\n");
             c.Append(X(pts[0])).Append(" m");
             for (int i = 1; i < pts.Count; i++) c.Append(' ').Append(X(pts[i])).Append(" l");
             c.Append(closed ? " s\n" : " S\n");
-            if (st.Width > 0) c.Append("1 J 1 j\n");
+            if (st.Width > 0) c.Append("0 J 0 j\n");
         }
 
         public override void Fill(List<List<Pt>> rings, Color cl)

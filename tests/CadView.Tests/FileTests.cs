@@ -55,6 +55,18 @@ namespace CadView.Tests
             var b = Importers.Open(bom);
             Assert.Equal("AC1009", b.Version);
             Assert.Equal(5, b.Layers["Текст"].Color);
+
+            var bin = new MemoryStream();                   // двоичный DXF 2007: строки в UTF-8
+            bin.Write(Encoding.ASCII.GetBytes("AutoCAD Binary DXF\r\n\x1a\0"), 0, 22);
+            foreach (var (code, val) in new[] { (0, "SECTION"), (2, "HEADER"), (9, "$ACADVER"), (1, "AC1021"), (0, "ENDSEC"),
+                (0, "SECTION"), (2, "ENTITIES"), (0, "TEXT"), (8, "Текст"), (1, "ПЛИТА"), (0, "ENDSEC"), (0, "EOF") })
+            {
+                bin.Write(BitConverter.GetBytes((short)code), 0, 2);
+                var v = Encoding.UTF8.GetBytes(val + "\0"); bin.Write(v, 0, v.Length);
+            }
+            File.WriteAllBytes(bom, bin.ToArray());
+            var bt = (TextE)Importers.Open(bom).Layouts[0].Entities.Single();
+            Assert.Equal("ПЛИТА", bt.Value); Assert.Equal("Текст", bt.Layer);
         }
 
         [Fact]
@@ -66,6 +78,7 @@ namespace CadView.Tests
                 0, "SECTION", 2, "ENTITIES",
                 0, "INSERT", 8, "0", 2, "Ф", 10, 100, 20, 0, 30, 0, 50, 30, 210, 0, 220, 0, 230, -1,
                 0, "TEXT", 8, "0", 10, 100, 20, -40, 30, 0, 40, 8, 1, "Т", 50, 30, 210, 0, 220, 0, 230, -1,
+                0, "LWPOLYLINE", 8, "0", 90, 2, 38, 5, 10, 0, 20, 0, 10, 10, 20, 0, 210, 0, 220, 0, 230, -1,
                 0, "ENDSEC", 0, "EOF");
             var d = Importers.Open(f);
             var ins = d.Layouts[0].Entities.OfType<InsertE>().Single();
@@ -84,6 +97,7 @@ namespace CadView.Tests
             t.Transform(M2.Translate(5, 5));                // перенос зеркального текста его не поворачивает
             fr = t.Run(ctx).Frame;
             Assert.Equal(new[] { -c, s, s, c, -95, -35 }, new[] { fr.A, fr.B, fr.C, fr.D, fr.E, fr.F }.Select(x => Math.Round(x, 9)));
+            Assert.Equal(-5, d.Layouts[0].Entities.OfType<LwPolyE>().Single().Elevation);   // уровень 5 вдоль -Z — это z = -5
         }
 
         [Fact]
@@ -117,6 +131,15 @@ namespace CadView.Tests
             Assert.True(e.Valid && e.MinX >= 0 && e.MaxX <= 297 && e.MinY >= 0 && e.MaxY <= 210);
             Assert.True(e.Width > 250 || e.Height > 190);      // вписан в лист с полями
             Assert.Contains(back.Layouts[0].Entities, x => x is HatchE);   // текст — контурами
+
+            string content = "BT /F1 10 Tf 10 10 Td (AB) Tj ( ) Tj (CD) Tj ET";     // пробел — отдельной строкой
+            File.WriteAllText(f, "%PDF-1.4\n1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 >> endobj\n" +
+                "3 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 200 100] /Contents 4 0 R >> endobj\n" +
+                "4 0 obj << /Length " + content.Length + " >>\nstream\n" + content + "\nendstream\nendobj\ntrailer << /Root 1 0 R >>\n%%EOF\n");
+            var words = Importers.Open(f).Layouts[0].Entities.Cast<TextE>().ToList();
+            Assert.Equal(new[] { "AB", "CD" }, words.Select(x => x.Value));
+            double h = words[0].Height;
+            Assert.Equal(TextGeom.Width("AB ", "Arial", false, false, h), words[1].Pos.X - words[0].Pos.X, 6);
         }
 
         [Fact]
@@ -125,9 +148,15 @@ namespace CadView.Tests
             string f = Path.Combine(Util.Dir(), "s.pdf");
             var doc = new CadDoc();
             doc.Layouts[0].Entities.Add(new LineE { P1 = new Pt(0, 0), P2 = new Pt(200, 100) });
+            var wide = new LwPolyE { ConstWidth = 4 };
+            wide.V.Add(new Vertex { P = new Pt(10, 50) }); wide.V.Add(new Vertex { P = new Pt(90, 50) });
+            doc.Layouts[0].Entities.Add(wide);
+            doc.Layouts[0].Entities.Add(new LineE { P1 = new Pt(10, 20), P2 = new Pt(90, 20) });
             doc.Prepare();
             Exporter.Save(doc, 0, f, new ExportOptions { Scale1to = 2, Margin = 5 });
-            Assert.Contains("/MediaBox [0 0 311.811 170.079]", File.ReadAllText(f));   // (100+10) × (50+10) мм
+            string txt = File.ReadAllText(f);
+            Assert.Contains("/MediaBox [0 0 311.811 170.079]", txt);   // (100+10) × (50+10) мм
+            Assert.Matches(@"1 J 1 j\n[\d. ]+ m [\d. ]+ l S\n0 J 0 j\n", txt);    // скруглённые концы — у широкой линии, и только у неё
         }
 
         [Fact]
@@ -157,6 +186,15 @@ namespace CadView.Tests
             string j = Path.Combine(Util.Dir(), "b.jpg");
             Exporter.Save(doc, 0, j, new ExportOptions { RasterWidth = 300 });
             using (var b = Image.FromFile(j)) Assert.Equal(System.Drawing.Imaging.ImageFormat.Jpeg.Guid, b.RawFormat.Guid);
+
+            using (var b = new Bitmap(10, 10))              // типы линий, у которых совпадает лишь первый штрих, рисуются своим пером
+            using (var g = Graphics.FromImage(b))
+            {
+                var r = new GdiRenderer(g, 1, 0, 0, 0, 0, new RectangleF(0, 0, 10, 10));
+                var p1 = (Pen)Util.Call(r, "GetPen", new Style { Color = Color.Black, Dash = new[] { 10.0, -2, 2, -2 } });
+                var p2 = (Pen)Util.Call(r, "GetPen", new Style { Color = Color.Black, Dash = new[] { 10.0, -2, 6, -2 } });
+                Assert.NotEqual(p1.DashPattern, p2.DashPattern);
+            }
         }
 
         [Fact]
@@ -186,10 +224,14 @@ namespace CadView.Tests
 
             var w = new DxfOut(new CadDoc());                // объекты пишутся и за блокировкой: TEXT с выравниванием по середине
             new TextE { Value = "Т", Pos = new Pt(1, 2), Align = new Pt(5, 2), HAlign = 1, VAlign = 2 }.Write(w);
+            new SolidE { IsTrace = true, P = new[] { new Pt(0, 0), new Pt(1, 0), new Pt(0, 1), new Pt(1, 1) } }.Write(w);
+            new MeshE { Pts = { new Pt(0, 0), new Pt(1, 0), new Pt(1, 1) }, Faces = { new[] { 1, 2, 3, 9 } } }.Write(w);   // индекс 9 — мимо вершин
             string f = Path.Combine(Util.Dir(), "t.dxf");
             File.WriteAllText(f, "0\r\nSECTION\r\n2\r\nENTITIES\r\n" + Util.Field<StringBuilder>(w, "sb") + "0\r\nENDSEC\r\n0\r\nEOF\r\n", Encoding.GetEncoding(1251));
-            var t = (TextE)Importers.Open(f).Layouts[0].Entities.Single();
+            var es = Importers.Open(f).Layouts[0].Entities;
+            var t = (TextE)es[0];
             Assert.Equal(1, t.HAlign); Assert.Equal(2, t.VAlign);
+            Assert.Equal(new[] { "TEXT", "TRACE", "3DFACE" }, es.Select(e => e.Type));
         }
 
         [Fact]

@@ -86,6 +86,11 @@ namespace CadView.Tests
             v.Undo();
             Assert.Equal(25, Ents.OfType<CircleE>().First().Rad);
             Assert.DoesNotContain(e, Ents);
+
+            var sp = new SplineE { Ctrl = { new Pt(0, 0), new Pt(10, 10), new Pt(20, 0), new Pt(30, 10) }, Knots = { 0, 0, 0, 0, 1, 1, 1, 1 } };
+            Assert.True(sp.Length < 40);
+            sp.Degree = 2;                                  // как правит PropertyGrid: узлов уже не хватает, остаётся ломаная
+            Assert.Equal(G.PolyLength(sp.Ctrl, false), sp.Length, 9);
         }
 
         [Fact]

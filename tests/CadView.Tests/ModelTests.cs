@@ -20,6 +20,12 @@ namespace CadView.Tests
             Assert.Equal(part.TriCount, d.Mesh.TriCount);
             Assert.Equal(part.Bounds(), d.Mesh.Bounds());
             Assert.Equal(Mesh3D.Palette[0], d.Mesh.Parts.Single().Color);
+
+            part.Finish();
+            var ring = part.Parts.First(p => p.Name == "Зубчатый венец");    // венец открыт только снизу, где стоит на плите
+            var open = Enumerable.Range(ring.Start, ring.Count).SelectMany(t => new[] { 0, 1, 2 }.Select(k => new[] { part.Vtx(t, k), part.Vtx(t, (k + 1) % 3) }))
+                .GroupBy(e => string.Join("|", e.Select(q => $"{q.X:0.###};{q.Y:0.###};{q.Z:0.###}").OrderBy(x => x))).Where(g => g.Count() == 1);
+            Assert.All(open.SelectMany(g => g.First()), q => Assert.Equal(12, q.Z, 6));
         }
 
         [Fact]
@@ -58,7 +64,7 @@ namespace CadView.Tests
                 0, "VERTEX", 8, "Дно", 10, 0, 20, 0, 30, 0, 70, 192,
                 0, "VERTEX", 8, "Дно", 10, 5, 20, 0, 30, 0, 70, 192,
                 0, "VERTEX", 8, "Дно", 10, 5, 20, 5, 30, 0, 70, 192,
-                0, "VERTEX", 8, "Дно", 10, 0, 20, 0, 30, 0, 70, 128, 71, 1, 72, 2, 73, -3,
+                0, "VERTEX", 8, "Дно", 10, 0, 20, 0, 30, 0, 70, 128, 71, 1, 72, 2, 73, -3, 74, 9,    // 9 — мимо вершин, как и при рисовании
                 0, "SEQEND", 8, "Дно",
                 0, "ENDSEC", 0, "EOF");
             var d = Importers.Open(f);

@@ -124,6 +124,27 @@ namespace CadView.Tests
         }
 
         [Fact]
+        public void WidePolylineIsPickedOnEveryEdgeAndScalesItsVertexWidths()
+        {
+            var sq = new LwPolyE { Closed = true, ConstWidth = 10 };
+            foreach (var p in new[] { new Pt(0, 0), new Pt(100, 0), new Pt(100, 100), new Pt(0, 100) }) sq.V.Add(new Vertex { P = p });
+            foreach (double x in new[] { 104, -4 })         // правое ребро и замыкающее левое: 4 от оси, внутри полосы
+            {
+                var hr = new HitRenderer { P = new Pt(x, 50) };
+                sq.Draw(new DrawCtx { R = hr, Doc = v.Doc, Opt = v.Opt });
+                Assert.Equal(-1, hr.Best, 9);
+            }
+            var pl = new LwPolyE();
+            pl.V.Add(new Vertex { P = new Pt(0, 0), W0 = 1, W1 = 2 }); pl.V.Add(new Vertex { P = new Pt(10, 0) });
+            v.AddEntities("t", new[] { pl });
+            v.OSnap = false; v.Selection.Add(pl);
+            answers.Enqueue("3");
+            v.SetTool(Tool.Scale); Type("0;0");
+            var vx = ((LwPolyE)v.Selection.Single()).V[0];
+            Assert.Equal(new[] { 3.0, 6.0 }, new[] { vx.W0, vx.W1 });
+        }
+
+        [Fact]
         public void FractionalHeightAndScaleUnderADotCulture()
         {
             Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
